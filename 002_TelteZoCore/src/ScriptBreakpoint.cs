@@ -1,0 +1,5 @@
+/*
+ * Names a breakpoint by a file and a line within it.
+ */
+namespace TelteZo.Core;
+public sealed record ScriptBreakpoint(string File, int Line);
