@@ -206,3 +206,16 @@ internal sealed class BytecodePatternPlan
         parents[child] = parent;
     }
 }
+
+internal enum BytecodePatternOp : byte
+{
+    Wildcard,
+    Capture,
+    Literal,
+    InvalidLiteral,
+    List,
+    Record,
+    Dictionary,
+    Alternative,
+    DepthLimit
+}

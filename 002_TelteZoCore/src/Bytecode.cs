@@ -7,7 +7,6 @@
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TelteZo.Core.Lexing;
 
 namespace TelteZo.Core;
 
@@ -79,4 +78,66 @@ internal sealed class BytecodeFields
 
         return null;
     }
+}
+
+internal enum BytecodeOp : byte
+{
+    Tick,
+    EnterExpression,
+    LeaveExpression,
+    Constant,
+    None,
+    HostLiteral,
+    Pop,
+    Dup,
+    Swap,
+    DropUnder,
+    LoadLocal,
+    LoadCapture,
+    CheckNew,
+    Define,
+    CheckAssignLocal,
+    CheckAssignCapture,
+    StoreLocal,
+    StoreCapture,
+    EnterScope,
+    LeaveScope,
+    ValidateParameters,
+    Closure,
+    Unary,
+    Binary,
+    RequireBoolean,
+    RequireCallable,
+    Call,
+    Await,
+    Jump,
+    JumpFalse,
+    Return,
+    Finish,
+    UnwindJump,
+    MakeList,
+    ValidateFields,
+    MakeRecord,
+    ReadField,
+    CheckUpdate,
+    UpdateRecord,
+    Index,
+    TextStart,
+    TextAppend,
+    TextFinish,
+    IteratorStart,
+    IteratorMoveNext,
+    IteratorCurrent,
+    IteratorClose,
+    Import,
+    PatternPreflight,
+    PatternDeclare,
+    PatternMatch,
+    CheckExport,
+    EvaluateConstant,
+    EvaluateHostLiteral,
+    EvaluateLocal,
+    EvaluateCapture,
+    DebugPoint,
+    Error
 }

@@ -576,7 +576,7 @@ internal static class BytecodeVerifier
                     || node.Fields.Count == 0,
                     "Only record and dictionary patterns have field operations.",
                     node.Span);
-            Require((node.Op is BytecodePatternOp.Variant or BytecodePatternOp.Or) || node.Children.Count == 0,
+            Require((node.Op is BytecodePatternOp.Alternative or BytecodePatternOp.List) || node.Children.Count == 0,
                     "Unexpected pattern child operations.",
                     node.Span);
             foreach (var field in node.Fields)

@@ -386,27 +386,27 @@ public sealed partial class Interpreter
             // EnterScope, LeaveScope and DebugPoint have no case here, so they emit nothing.
             switch(instruction.Op)
             {
-                case BytecodeOp.Tick: JitEmitIp(i,il); EmitMethod(il,nameof(JitTick));break;
-                case BytecodeOp.EnterExpression: JitEmitIp(i,il); EmitMethod(il,nameof(JitEnter));break;
-                case BytecodeOp.LeaveExpression: il.Emit(OpCodes.Ldarg_0); EmitMethod(il,nameof(JitLeave));break;
+                case BytecodeOp.Tick: EmitBoundary(i,il); EmitHelper(nameof(JitTick),il);break;
+                case BytecodeOp.EnterExpression: EmitBoundary(i,il); EmitHelper(nameof(JitEnter),il);break;
+                case BytecodeOp.LeaveExpression: il.Emit(OpCodes.Ldarg_0); EmitHelper(nameof(JitLeave),il);break;
                 case BytecodeOp.Constant: case BytecodeOp.EvaluateConstant:
                     // EvaluateConstant first does the leaf check, a step plus the nesting limit,
                     // and then loads the constant exactly as Constant does.
-                    if(instruction.Op==BytecodeOp.EvaluateConstant) {JitEmitIp(i,il);EmitMethod(il,nameof(JitLeaf));} JitEmitIp(i,il);EmitMethod(il,nameof(JitConstant));break;
+                    if(instruction.Op==BytecodeOp.EvaluateConstant) {EmitBoundary(i,il);EmitHelper(nameof(JitLeaf),il);} EmitBoundary(i,il);EmitHelper(nameof(JitConstant),il);break;
                 case BytecodeOp.None: il.Emit(OpCodes.Ldnull); break;
                 case BytecodeOp.Pop: il.Emit(OpCodes.Pop); break;
                 case BytecodeOp.Dup: il.Emit(OpCodes.Dup);break;
                 case BytecodeOp.LoadLocal: case BytecodeOp.EvaluateLocal:
-                    if(instruction.Op==BytecodeOp.EvaluateLocal) {JitEmitIp(i,il);EmitMethod(il,nameof(JitLeaf));}
+                    if(instruction.Op==BytecodeOp.EvaluateLocal) {EmitBoundary(i,il);EmitHelper(nameof(JitLeaf),il);}
                     // Parameter loads read arguments[index] through the IReadOnlyList indexer,
                     // using the slot-to-index map built above.
-                    il.Emit(OpCodes.Ldarg_2);JitEmitInt(parameterSlot[instruction.A],il);il.Emit(OpCodes.Callvirt,typeof(IReadOnlyList<object>).GetProperty("Item")!.GetMethod!);break;
+                    il.Emit(OpCodes.Ldarg_2);EmitInt(parameterSlot[instruction.A],il);il.Emit(OpCodes.Callvirt,typeof(IReadOnlyList<object>).GetProperty("Item")!.GetMethod!);break;
                 case BytecodeOp.Binary:
                     // Both operands are popped into locals so that the helper's leading arguments
                     // can be pushed beneath them, since JitBinary takes left and right last.
-                    il.Emit(OpCodes.Stloc,right);il.Emit(OpCodes.Stloc,left);JitEmitIp(i,il);il.Emit(OpCodes.Ldloc,left);il.Emit(OpCodes.Ldloc,right);EmitMethod(il,nameof(JitBinary));break;
+                    il.Emit(OpCodes.Stloc,right);il.Emit(OpCodes.Stloc,left);EmitBoundary(i,il);il.Emit(OpCodes.Ldloc,left);il.Emit(OpCodes.Ldloc,right);EmitHelper(nameof(JitBinary),il);break;
                 case BytecodeOp.Unary: case BytecodeOp.RequireBoolean:
-                    il.Emit(OpCodes.Stloc,left);JitEmitIp(i,il);il.Emit(OpCodes.Ldloc,left);EmitMethod(il,instruction.Op==BytecodeOp.Unary?nameof(JitUnary):nameof(JitBoolean));break;
+                    il.Emit(OpCodes.Stloc,left);EmitBoundary(i,il);il.Emit(OpCodes.Ldloc,left);EmitHelper(instruction.Op==BytecodeOp.Unary?nameof(JitUnary):nameof(JitBoolean),il);break;
                 case BytecodeOp.Return: il.Emit(OpCodes.Ret); break;
             }
         }

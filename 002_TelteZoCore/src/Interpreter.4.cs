@@ -562,7 +562,7 @@ public sealed partial class Interpreter
     {
         if (annotation is null) return;
         TypeAnnotations.Validate(annotation, "TL2141");
-        CheckAnnotation(value, annotation, "$", 0, at);
+        CheckAnnotatedValue(value, annotation, "$", 0, at);
     }
 
     /// <summary>

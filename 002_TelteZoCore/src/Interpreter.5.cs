@@ -29,7 +29,7 @@ public sealed partial class Interpreter
         {
             // Prepared images apply only to the two VM engines; for tree walking the field is
             // cleared, so RunBytecode falls back to compiling on demand.
-            preparedBytecode = engine is ExecutionEngine.Vm or ExecutionEngine.VmJit ? checkedProgram.Bytecode : null;
+            preparedBytecode = engine is ExecutionEngine.Vm or ExecutionEngine.Jit ? checkedProgram.Bytecode : null;
             ExecuteModules(program);
             // moduleValues is filled by ExecuteModules and indexed by module id, so this lookup
             // has to come after it.
@@ -211,18 +211,20 @@ public sealed partial class Interpreter
                 });
                 break;
             case "std:list":
-                Export("any", 2, ListAny);
-                Export("all", 2, ListAll);
-                Export("find_index", 2, ListIndexOf);
-                Export("sort_by", 2, SortListBy);
-                Export("map", 2, MapList);
-                Export("filter", 2, FilterList);
-                Export("fold", 3, FoldList);
-                Export("append", 2, AppendList);
-                Export("concat", 2, ConcatLists);
-                Export("slice", 3, SliceList);
+                var lists = new ListTextExports { exports = exports, unit = unit, interpreter = this };
+                lists.Add("any", 2, lists.Any);
+                lists.Add("all", 2, lists.All);
+                lists.Add("find_index", 2, lists.FindIndex);
+                lists.Add("sort_by", 2, SortListBy);
+                lists.Add("map", 2, lists.Map);
+                lists.Add("filter", 2, lists.Filter);
+                lists.Add("fold", 3, lists.Fold);
+                lists.Add("append", 2, lists.Append);
+                lists.Add("concat", 2, lists.Concat);
+                lists.Add("slice", 3, lists.Slice);
                 break;
             case "std:text":
+                var texts = new ListTextExports { exports = exports, unit = unit, interpreter = this };
                 Export("replace", 3, ReplaceText);
                 Export("lower", 1, (args, at) => ChangeTextCase(args[0], at, upper: false));
                 Export("upper", 1, (args, at) => ChangeTextCase(args[0], at, upper: true));
@@ -232,8 +234,8 @@ public sealed partial class Interpreter
                 Export("ends_with", 2, (args, at) => RequireText(args[0], at).EndsWith(RequireText(args[1], at), StringComparison.Ordinal));
                 Export("trim", 1, (args, at) => RequireText(args[0], at).Trim());
                 Export("contains", 2, (args, at) => RequireText(args[0], at).Contains(RequireText(args[1], at), StringComparison.Ordinal));
-                Export("split", 2, SplitText);
-                Export("join", 2, JoinText);
+                texts.Add("split", 2, texts.Split);
+                texts.Add("join", 2, texts.Join);
                 break;
             case "std:math":
                 Export("abs", 1, (args, at) => Math.Abs(Number(args[0], at)));
@@ -377,9 +379,9 @@ public sealed partial class Interpreter
             // Tree walking runs through Call, while the VM engines await RunVmAsync with stack
             // growth and cancellation thread affinity turned on, both of which the synchronous
             // RunVm path turns off.
-            object? result = engine == ExecutionEngine.TreeWalking
+            object? result = engine == ExecutionEngine.Tree
                 ? Call(value, Array.Empty<object?>(), function.Span)
-                : await RunVmAsync(null, value, Array.Empty<object?>(), function.Span, growStack: true, cancellationThreadAffinity: true)
+                : await RunVmAsync(null, value, Array.Empty<object?>(), function.Span, allowSuspension: true, unwrapEntryTask: true)
                     .ConfigureAwait(false);
             // Cancellation is checked again after the run, so a token cancelled near the end still
             // reports TL2094 instead of a result.
@@ -532,7 +534,7 @@ public sealed partial class Interpreter
     /// </summary>
     private object? RunVm(VmCodeFrame? entry, object? callable, IReadOnlyList<object?>? arguments, SourceSpan callAt)
     {
-        ValueTask<object?> task = RunVmAsync(entry, callable, arguments, callAt, growStack: false, cancellationThreadAffinity: false);
+        ValueTask<object?> task = RunVmAsync(entry, callable, arguments, callAt, allowSuspension: false, unwrapEntryTask: false);
         if (!task.IsCompleted) throw new InvalidOperationException("Synchronous execution unexpectedly suspended.");
         return task.GetAwaiter().GetResult();
     }

@@ -455,7 +455,7 @@ public sealed partial class Interpreter
             Interpreter owner,
             VmClosure? function,
             IReadOnlyList<object?> arguments,
-            Func<System.Threading.CancellationToken, System.Threading.Tasks.ValueTask<object?>>? native)
+            Func<System.Threading.CancellationToken, System.Threading.Tasks.ValueTask<object?>>? native = null)
         {
             Owner = owner;
             Function = function;
@@ -547,7 +547,7 @@ public sealed partial class Interpreter
     /// </summary>
     private sealed class Cell
     {
-        public Cell(object? value, bool isConstant)
+        public Cell(object? value, bool isConstant = false)
         {
             Value = value;
             IsConstant = isConstant;

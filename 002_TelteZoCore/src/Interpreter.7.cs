@@ -141,6 +141,12 @@ public sealed partial class Interpreter {
         /// Besides the Builtin and its Arguments, the frame carries settable working state (items,
         /// callback, index, accumulator, result list, sort items) and Started and Waiting flags.
         /// </summary>
+        public VmBuiltinFrame(Builtin builtin, IReadOnlyList<object?> arguments, int stackBase, int depthBase, SourceSpan callSite)
+            : base(stackBase, depthBase, builtin.Name, callSite) {
+            Builtin = builtin;
+            Arguments = arguments;
+            Result = new List<object?>();
+        }
         public Builtin Builtin { get; }
         public IReadOnlyList<object?> Arguments { get; }
         public bool Started { get; set; }

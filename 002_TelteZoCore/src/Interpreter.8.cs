@@ -17,7 +17,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using TelteZo.Features;
 
 namespace TelteZo.Core;
 
@@ -25,6 +24,8 @@ public sealed partial class Interpreter
 {
     private sealed partial class aa
     {
+        public Interpreter ro = null!;
+
         /// <summary>
         /// Collects the dictionary's values in the order Entries enumerates them. Tick is called
         /// once per entry so that large dictionaries count against the execution limit.

@@ -20,7 +20,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace TelteZo.Core;
-using TelteZo.Core.Standard;
 
 /// <summary>Executes a checked script and reports runtime diagnostics.</summary>
 public sealed partial class Interpreter
@@ -28,6 +27,9 @@ public sealed partial class Interpreter
     const int MaxCallDepth = 32;
     const int MaxEvaluationDepth = 64;
     const int MaxValueLength = 1024 * 1024;
+    const int MaxDictionaryKeyArgumentBytes = 1024 * 1024;
+    const int MaxDictionaryPairs = 4096;
+    const int MaxCollectionItems = 4096;
     const int MaxFormatDepth = 128;
     /// <summary>
     /// 2^53 − 1, the largest integer a double holds exactly.
@@ -164,7 +166,7 @@ public sealed partial class Interpreter
             // and a cleared stack.
             object? value = engine == ExecutionEngine.Tree
                 ? Call(exported, callArguments, at)
-                : await RunVmAsync(null, exported, callArguments, at, suspend: true, clearStack: true).ConfigureAwait(false);
+                : await RunVmAsync(null, exported, callArguments, at, allowSuspension: true, unwrapEntryTask: true).ConfigureAwait(false);
             // Cancellation is checked again after the call returns, so a result that arrives after
             // cancellation is not exported.
             CheckCancellation(at);
@@ -200,24 +202,9 @@ public sealed partial class Interpreter
     {
         if (engine == ExecutionEngine.Tree)
             throw Fail("TL2130", "Async native functions require the vm or jit engine.", at);
-        int nodes = 0;
-        object?[] copy = arguments.Select(value =>
-        {
-            if (!ExportTask.IsAssignable(value, ref nodes)) throw Fail("TL2181",
-                $"std:async.call() arguments must be Trix values; received {TypeName(value)}.", at);
-            return value;
-        }).ToArray();
-        return new VmTask(this, null, [], async cancellationToken =>
-        {
-            using CancellationTokenRegistration _ = executionCancellation.Register(static state =>
-                ((CancellationTokenSource)state!).Cancel(), cancellationToken);
-            // Host native scope is entered for the current module, or for an empty placeholder
-            // unit when none is running, and left when the task body ends.
-            using var _native = host.EnterNative(currentModule ?? new ModuleUnit("", new Script([], portable: true), [], [], null));
-            var context = new RuntimeContext(host, currentModule ?? new ModuleUnit("", new Script([], portable: true), [], [], null),
-                null!, output, error, executionCancellation, at);
-            return await function(copy, context, executionCancellation).ConfigureAwait(false);
-        });
+        var call = new an { su = this, at = at, function = function };
+        call.copy = arguments.Select(call.sw).ToArray();
+        return new VmTask(this, null, [], call.sx);
     }
 
     /// <summary>
@@ -500,7 +487,7 @@ public sealed partial class Interpreter
             int totalBytes = checked(System.Text.Encoding.UTF8.GetByteCount(key));
             if (totalBytes >= MaxDictionaryKeyArgumentBytes)
                 throw Fail("TL2016", "Dictionary keys are limited to 1 MiB including two quotes.", at);
-            int index = dictionary.Entries.FindIndex(entry => Equal(entry.Key, key));
+            int index = dictionary.Entries.ToList().FindIndex(entry => Equal(entry.Key, key));
             Tick(at);
             // Replacing an existing key keeps its position and the key set, so the size checks
             // below are skipped.
@@ -516,10 +503,10 @@ public sealed partial class Interpreter
                 System.Text.Encoding.UTF8.GetByteCount(entry.Key) + 2);
             if (totalBytes + 3 > MaxDictionaryKeyArgumentBytes)
                 throw Fail("TL2016", "Dictionary keys are limited to 1 MiB including two quotes.", at);
-            if (dictionary.Entries.Length == MaxDictionaryPairs)
+            if (dictionary.Entries.Count == MaxDictionaryPairs)
                 throw Fail("TL2016", "Dictionaries are limited to 4096 entries.", at);
-            var extended = new KeyValuePair<string, object?>[dictionary.Entries.Length + 1];
-            Array.Copy(dictionary.Entries, extended, dictionary.Entries.Length);
+            var extended = new KeyValuePair<string, object?>[dictionary.Entries.Count + 1];
+            Array.Copy(dictionary.Entries.ToArray(), extended, dictionary.Entries.Count);
             extended[^1] = new(key, args[2]);
             return new DictionaryValue(extended);
         });
@@ -527,23 +514,23 @@ public sealed partial class Interpreter
         {
             var dictionary = RequireDictionary(args[0], at);
             string key = RequireText(args[1], at);
-            int index = dictionary.Entries.FindIndex(entry => Equal(entry.Key, key));
+            int index = dictionary.Entries.ToList().FindIndex(entry => Equal(entry.Key, key));
             Tick(at);
             // Removing an absent key returns the same dictionary instance instead of a copy.
             if (index < 0) return dictionary;
-            var retained = new KeyValuePair<string, object?>[dictionary.Entries.Length - 1];
-            Array.Copy(dictionary.Entries, retained, index);
+            var retained = new KeyValuePair<string, object?>[dictionary.Entries.Count - 1];
+            Array.Copy(dictionary.Entries.ToArray(), retained, index);
             // Copies the entries after the removed index one slot left, so insertion order is
             // preserved.
-            Array.Copy(dictionary.Entries, index + 1, retained, index,
-                dictionary.Entries.Length - index - 1);
+            Array.Copy(dictionary.Entries.ToArray(), index + 1, retained, index,
+                dictionary.Entries.Count - index - 1);
             return new DictionaryValue(retained);
         });
         Add("keys", 1, (args, at) =>
         {
             var dictionary = RequireDictionary(args[0], at);
             // Capacity is capped by MaxCollectionItems. Each key costs one step.
-            var result = new List<object?>(Math.Min(dictionary.Entries.Length, MaxCollectionItems));
+            var result = new List<object?>(Math.Min(dictionary.Entries.Count, MaxCollectionItems));
             foreach (var entry in dictionary.Entries)
             {
                 Tick(at);
@@ -551,30 +538,9 @@ public sealed partial class Interpreter
             }
             return result;
         });
-        Add("values", 1, (args, at) =>
-        {
-            var dictionary = RequireDictionary(args[0], at);
-            var result = new List<object?>(Math.Min(dictionary.Entries.Length, MaxCollectionItems));
-            foreach (var entry in dictionary.Entries)
-            {
-                Tick(at);
-                result.Add(entry.Value);
-            }
-            return result;
-        });
-        Add("entries", 1, (args, at) =>
-        {
-            var dictionary = RequireDictionary(args[0], at);
-            var result = new List<object?>(Math.Min(dictionary.Entries.Length, MaxCollectionItems));
-            foreach (var entry in dictionary.Entries)
-            {
-                Tick(at);
-                // Each entry becomes a two-element [key, value] list, the same shape from_pairs
-                // accepts.
-                result.Add(new List<object?> { entry.Key, entry.Value });
-            }
-            return result;
-        });
+        var dictionaryValues = new aa { ro = this };
+        Add("values", 1, dictionaryValues.ru);
+        Add("entries", 1, dictionaryValues.rv);
         return new ModuleValue(unit, exports);
     }
 
@@ -804,14 +770,15 @@ public sealed partial class Interpreter
 
     void AddBuiltins(Scope scope, SourceSpan span)
     {
+        var builtins = new am { scope = scope, span = span, sq = this };
         // Builtins are defined as constants, so scripts cannot reassign them in this scope.
         void Add(string name, int minimum, int? maximum, Func<IReadOnlyList<object?>, SourceSpan, object?> body)
-            => scope.Define(name, new Builtin(name, minimum, maximum, body), span, constant: true);
+            => builtins.sr(name, minimum, maximum, body);
 
         // Backend-specific Standard Library modules install native callbacks later; these ambient
         // builtins are portable and flow through the ordinary tree, VM, and JIT call machinery.
-        Add("purr", 0, null, (_, _) => "Purr says: \"fight the king\".");
-        Add("ears", 0, null, (_, _) => "Ears says: \"i am listening... hunt the instrument\".");
+        Add("purr", 0, null, builtins.ss);
+        Add("ears", 0, null, builtins.st);
         Add("len", 1, 1, (args, at) => args[0] switch
         {
             string text => (double)text.EnumerateRunes().Count(),

@@ -41,6 +41,11 @@ public sealed partial class Interpreter
         // run returns or throws.
         int initialCallDepth = callDepth, initialEvaluationDepth = evaluationDepth;
         object? result = null;
+        var machine = new ae { values = values, frames = frames, sc = this };
+        object? PopVmValue() => machine.sd();
+        void PopVmResult(object? value) => machine.se(value);
+        void PushVmValue(object? target, IReadOnlyList<object?> targetArguments, SourceSpan site, bool allowTrampoline, VmTask? completionTask = null) =>
+            machine.sf(target, targetArguments, site, allowTrampoline, completionTask);
 
         try
         {
@@ -138,6 +143,7 @@ public sealed partial class Interpreter
                         // attached.
                         if (allowSuspension && debugger != null)
                         {
+                            IReadOnlyList<ScriptDebugFrame> VmDebugFrames() => new af { at = at, sg = machine }.sh();
                             // Cancellation becomes TL2094 only when this run's token was
                             // triggered. Other callback failures are wrapped as TL2133, while
                             // TeltezoException and fatal runtime errors pass through unchanged.
@@ -406,6 +412,7 @@ public sealed partial class Interpreter
                 }
             }
 
+            result = machine.result;
             // For an async builtin entry with unwrapEntryTask set, the returned task is awaited
             // here so the caller receives its value instead of the task.
             if (unwrapEntryTask && callable is Builtin { IsAsync: true } && result is VmTask returnedTask)

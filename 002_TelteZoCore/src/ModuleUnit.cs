@@ -65,3 +65,10 @@ public sealed class FileModuleSource : IModuleSource
         return built.ToString();
     }
 }
+
+public interface IModuleSource
+{
+    StringComparer Comparer { get; }
+    string Resolve(string path, string? importer);
+    string Read(string id);
+}

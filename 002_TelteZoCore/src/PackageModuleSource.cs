@@ -36,7 +36,7 @@ public sealed class PackageModuleSource : IModuleSource {
                     var bytes = file.Value;
                     // Drops a leading UTF-8 byte-order mark, so the decoded text does not start
                     // with U+FEFF.
-                    if (bytes.AsSpan().StartsWith([0xEF, 0xBB, 0xBF])) bytes = bytes[3..];
+                    if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF])) bytes = bytes[3..];
                     sources.Add(Prefix + package.Key + "/" + file.Key, PackageManager.Utf8.GetString(bytes));
                 }
         packageSources = new ReadOnlyDictionary<string, string>(sources);

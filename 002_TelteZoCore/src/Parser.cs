@@ -1076,7 +1076,7 @@ public sealed class Parser
             if (At(">="))
             {
                 var first = Current;
-                _tokens[_index] = new Token(TokenKind.Symbol, "=", null, first.Span with { Column = first.Span.Column + 1, Length = 1 });
+                _tokens[_index] = new Token(TokenKind.Operator, "=", null, first.Span with { Column = first.Span.Column + 1, Length = 1 });
             }
             else
             {

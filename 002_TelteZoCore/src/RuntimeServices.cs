@@ -189,3 +189,10 @@ public sealed class LocalTextFileSystem : ITextFileSystem
     private static TextFileOperationException TooLarge()
         => new("too_large", $"Text exceeds the {RuntimeServices.MaxTextLength} UTF-16 code-unit limit or the {RuntimeServices.MaxReadBytes} byte read limit.");
 }
+
+public interface ITextFileSystem
+{
+    string ReadText(string absolutePath);
+    void WriteText(string absolutePath, string text, bool overwrite);
+    bool Exists(string absolutePath);
+}

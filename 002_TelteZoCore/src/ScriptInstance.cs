@@ -32,8 +32,8 @@ public sealed class ScriptInstance:IDisposable
     {
         if(options.MaxSteps<=0)throw new ArgumentOutOfRangeException(nameof(options),"MaxSteps must be positive.");
         Program=program;
-        Engine=options.Engine;
-        interpreter=new(options.Output,options.Error,options.MaxSteps,program.Host,options.Engine);
+        Engine=options.Engine??ExecutionEngine.Tree;
+        interpreter=new(options.Output,options.Error,options.MaxSteps,program.Host,Engine);
         interpreter.debugger=options.Debugger;
         // Marked executing during initialization; a throw moves it to disposed, so later calls get
         // TL2112 instead of reaching a released interpreter.

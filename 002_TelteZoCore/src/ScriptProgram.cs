@@ -231,3 +231,10 @@ public sealed class ScriptInstanceOptions
     /// <summary>Enables the cooperative debugger for this otherwise ordinary invocation.</summary>
     public ScriptDebugger? Debugger { get; init; }
 }
+
+public enum ExecutionEngine
+{
+    Tree,
+    Vm,
+    Jit
+}

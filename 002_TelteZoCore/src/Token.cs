@@ -185,3 +185,15 @@ internal sealed class Lexer(string source, string file)
     private static TeltezoException Error(string message, SourceSpan span, bool incomplete = false)
         => new("TL1001", message, span) { IsIncompleteInput = incomplete };
 }
+
+internal enum TokenKind
+{
+    Identifier,
+    Number,
+    String,
+    Template,
+    Operator,
+    Newline,
+    End,
+    Documentation
+}
