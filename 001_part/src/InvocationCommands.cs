@@ -16,41 +16,7 @@ static class InvocationCommands
         // args[0] is the script file and args[1] the export, so option parsing starts at index 2.
         if (args.Length < 2) throw new ArgumentException("Expected 'invoke <file.teltezo> <export> [--engine tree|vm|jit] [--args-json JSON] [--max-steps N] [-- script-arguments]'.");
         var path = Path.GetFullPath(args[0]); var export = args[1];
-        var engine = ExecutionEngine.TreeWalker; var maxSteps = 1_000_000; var exportArgs = Array.Empty<object?>();
-        var scriptArgs = Array.Empty<string>(); var seen = new HashSet<string>();
-        for (var i = 2; i < args.Length; i++)
-        {
-            // Everything after "--" goes to the script untouched, including text that looks like
-            // an option.
-            if (args[i] == "--") { scriptArgs = [.. args[(i + 1)..]]; break; }
-            var option = args[i];
-            // Every option takes exactly one value. The seen set rejects a repeated option, and
-            // the pre-increment moves i onto the value, throwing when the option is the last
-            // argument; "--engine vm --engine tree" fails on the second "--engine".
-            if (!seen.Add(option) || ++i == args.Length) throw new ArgumentException("Duplicate option or missing invocation option value.");
-            switch (option)
-            {
-                case "--engine": engine = Engine(args[i]); break;
-                case "--args-json":
-                    // The size check counts characters before parsing, and nesting deeper than 64
-                    // levels makes Parse throw.
-                    if (args[i].Length > 1_048_576) throw new ArgumentException("Invocation arguments exceed the size limit.");
-                    using (var document = JsonDocument.Parse(args[i], new() { MaxDepth = 64 }))
-                    {
-                        if (document.RootElement.ValueKind != JsonValueKind.Array) throw new ArgumentException("--args-json must contain an array.");
-                        // "[1, \"a\", null]" becomes { 1.0, "a", null }, since every number is
-                        // read as a double.
-                        exportArgs = document.RootElement.EnumerateArray().Select(Data).ToArray();
-                    }
-                    break;
-                case "--max-steps":
-                    // TryParse leaves 0 on failure, so non-numbers, "0" and negatives all produce
-                    // the same error.
-                    if (!int.TryParse(args[i], out maxSteps) || maxSteps <= 0) throw new ArgumentException("The execution budget must be positive.");
-                    break;
-                default: throw new ArgumentException("Unknown invocation option: " + option);
-            }
-        }
+        var (engine, maxSteps, exportArgs, scriptArgs) = Options(args, 2, exportArguments: true);
         using var cancellation = new CancellationTokenSource();
         // Setting e.Cancel stops Ctrl+C from ending the process, so the token can stop the running
         // script instead.
@@ -71,13 +37,57 @@ static class InvocationCommands
         finally { Console.CancelKeyPress -= onCancel; }
     }
     /// <summary>
+    /// Reads the options that follow args[start]; --args-json is an option only when
+    /// exportArguments is set, as for invoke.
+    /// </summary>
+    internal static (ExecutionEngine Engine, int MaxSteps, object?[] ExportArgs, string[] ScriptArgs) Options(string[] args, int start, bool exportArguments)
+    {
+        var engine = ExecutionEngine.Tree; var maxSteps = 1_000_000; var exportArgs = Array.Empty<object?>();
+        var scriptArgs = Array.Empty<string>(); var seen = new HashSet<string>();
+        for (var i = start; i < args.Length; i++)
+        {
+            // Everything after "--" goes to the script untouched, including text that looks like
+            // an option.
+            if (args[i] == "--") { scriptArgs = [.. args[(i + 1)..]]; break; }
+            var option = args[i];
+            // Every option takes exactly one value. The seen set rejects a repeated option, and
+            // the pre-increment moves i onto the value, throwing when the option is the last
+            // argument; "--engine vm --engine tree" fails on the second "--engine".
+            if (!seen.Add(option) || ++i == args.Length) throw new ArgumentException("Duplicate option or missing invocation option value.");
+            switch (option)
+            {
+                case "--engine": engine = Engine(args[i]); break;
+                case "--args-json" when exportArguments:
+                    // The size check counts characters before parsing, and nesting deeper than 64
+                    // levels makes Parse throw.
+                    if (args[i].Length > 1_048_576) throw new ArgumentException("Invocation arguments exceed the size limit.");
+                    using (var document = JsonDocument.Parse(args[i], new() { MaxDepth = 64 }))
+                    {
+                        if (document.RootElement.ValueKind != JsonValueKind.Array) throw new ArgumentException("--args-json must contain an array.");
+                        // "[1, \"a\", null]" becomes { 1.0, "a", null }, since every number is
+                        // read as a double.
+                        exportArgs = document.RootElement.EnumerateArray().Select(Data).ToArray();
+                    }
+                    break;
+                case "--max-steps":
+                    // TryParse leaves 0 on failure, so non-numbers, "0" and negatives all produce
+                    // the same error.
+                    if (!int.TryParse(args[i], out maxSteps) || maxSteps <= 0) throw new ArgumentException("The execution budget must be positive.");
+                    break;
+                default: throw new ArgumentException("Unknown invocation option: " + option);
+            }
+        }
+        return (engine, maxSteps, exportArgs, scriptArgs);
+    }
+
+    /// <summary>
     /// "jit" maps only when ExecutionEngine defines a member named Jit; otherwise it falls through
     /// to the error arm.
     /// </summary>
     internal static ExecutionEngine Engine(string name) => name switch
     {
-        "tree" => ExecutionEngine.TreeWalker,
-        "vm" => ExecutionEngine.BytecodeVm,
+        "tree" => ExecutionEngine.Tree,
+        "vm" => ExecutionEngine.Vm,
         "jit" when Enum.TryParse<ExecutionEngine>("Jit", out var jit) => jit,
         _ => throw new ArgumentException("Choose tree, vm, or jit for the execution engine."),
     };

@@ -5,6 +5,7 @@
  * across entries. Any failed entry or unknown command makes the REPL exit with 1.
  */
 using System.Text;
+using System.Text.Json;
 using TelteZo.Core;
 
 partial class Program
@@ -14,6 +15,64 @@ partial class Program
         // UTF8Encoding(false) writes output without a byte-order mark.
         Console.OutputEncoding = new UTF8Encoding(false); Console.InputEncoding = Encoding.UTF8;
         return Run(args);
+    }
+
+    /// <summary>
+    /// Dispatches on the first argument. A language error prints its diagnostic, with the source
+    /// line read from the file it names; an I/O, argument or package error prints its message. Both
+    /// exit with 1, and an unknown or missing command prints the usage line and exits with 2.
+    /// </summary>
+    internal static int Run(string[] args)
+    {
+        var rest = args.Length == 0 ? args : args[1..];
+        try
+        {
+            switch (args.FirstOrDefault())
+            {
+                case "run": return RunScript(rest);
+                case "invoke": return InvocationCommands.Run(rest);
+                case "repl":
+                    var (engine, maxSteps, _, _) = InvocationCommands.Options(rest, 0, exportArguments: false);
+                    return Repl(maxSteps, engine);
+                case "fmt":
+                    var file = rest is [var source] ? source : throw new ArgumentException("Expected 'fmt <file.teltezo>'.");
+                    Console.Write(Formatter.Format(File.ReadAllText(file), file));
+                    return 0;
+                case "disasm":
+                    var path = rest is [var script] ? Path.GetFullPath(script) : throw new ArgumentException("Expected 'disasm <file.teltezo>'.");
+                    Console.Write(BytecodeTools.Disassemble(new ModuleLoader(CliTools.SourceFor(path)).Load(path)));
+                    return 0;
+                case "analyze": return EditorCommands.Analyze(rest);
+                case "package-source": return EditorCommands.PackageSource(rest);
+                case "package": return PackageCommands.Run(rest);
+                case "debug": return DebugAdapter.Run().GetAwaiter().GetResult();
+                default:
+                    Console.Error.WriteLine("usage: teltezo run|invoke|repl|fmt|disasm|analyze|package-source|package|debug [arguments]");
+                    return 2;
+            }
+        }
+        catch (TeltezoException e)
+        {
+            var sources = new Dictionary<string, string>();
+            if (File.Exists(e.Span.File)) sources[e.Span.File] = File.ReadAllText(e.Span.File);
+            Diagnostic(e, sources);
+            return 1;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or JsonException)
+        { Console.Error.WriteLine("teltezo: " + e.Message); return 1; }
+    }
+
+    /// <summary>
+    /// Creating the instance runs the top level of every module; script arguments follow "--".
+    /// </summary>
+    static int RunScript(string[] args)
+    {
+        if (args.Length < 1) throw new ArgumentException("Expected 'run <file.teltezo> [--engine tree|vm|jit] [--max-steps N] [-- script-arguments]'.");
+        var path = Path.GetFullPath(args[0]);
+        var (engine, maxSteps, _, scriptArgs) = InvocationCommands.Options(args, 1, exportArguments: false);
+        var program = ScriptProgram.Load(path, Runtime(scriptArgs, allowInput: true), CliTools.SourceFor(path));
+        program.CreateInstance(new() { Engine = engine, MaxSteps = maxSteps }).Dispose();
+        return 0;
     }
 
     /// <summary>
@@ -57,7 +116,7 @@ partial class Program
         var interactive = !Console.IsInputRedirected;
         // Imports resolve relative to repl.teltezo in the current directory, and the runtime gets no
         // script arguments and no console input.
-        var session = new ReplSession(CliTools.SourceFor(Path.Combine(Environment.CurrentDirectory, "repl.teltezo")), engine, Console.Out, Console.Error, maxSteps, runtime: Runtime([], false));
+        var session = new ReplSession(CliTools.SourceFor(Path.Combine(Environment.CurrentDirectory, "repl.teltezo")), engine, Console.Out, Console.Error, maxSteps, host: Runtime([], false));
         var pending = new StringBuilder(); var entry = 0; var hadErrors = false;
         if (interactive) Console.WriteLine("TelteZo 1.0.0\nEnter an expression, or :help for commands. :3");
         while (true)

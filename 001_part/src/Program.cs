@@ -159,7 +159,7 @@ internal sealed class DebugAdapter
                     {
                         // Each entry argument is decoded in order and later passed positionally to
                         // the entry function.
-                        values.Add(WireJson.Decode(item));
+                        values.Add(InvocationCommands.Data(item));
                     }
                 }
                 this.arguments = [.. values];
@@ -176,10 +176,6 @@ internal sealed class DebugAdapter
                     ? requested.EnumerateArray().Select(point =>
                         new ScriptBreakpoint(path, point.GetProperty("line").GetInt32())).ToList()
                     : [];
-                foreach (var old in breakpoints.Where(pair => !SameSource(pair.Key, path)).SelectMany(pair => pair.Value))
-                {
-                    debugger.Unregister(old);
-                }
                 // SameSource lets a file path that differs only by case reuse the stored list;
                 // otherwise a new empty list is used.
                 var existing = breakpoints.FirstOrDefault(pair => SameSource(pair.Key, path)).Value ?? [];
@@ -307,6 +303,7 @@ internal sealed class DebugAdapter
             {
                 // The debugger is told to terminate before replying; a failed reply is ignored,
                 // and cancellation always follows.
+                terminating = command == "disconnect";
                 debugger.Terminate();
                 try
                 {
@@ -409,11 +406,11 @@ internal sealed class DebugAdapter
             var exitCode = 0;
             try
             {
-                // The instance runs on KernelVM with the step budget and the shared debugger, and
+                // The instance runs on Vm with the step budget and the shared debugger, and
                 // its output and error writers turn every write into an output event.
                 using var instance = program!.CreateInstance(new ScriptInstanceOptions
                 {
-                    Engine = ExecutionEngine.KernelVM,
+                    Engine = ExecutionEngine.Vm,
                     MaxSteps = budget,
                     Debugger = debugger,
                     Output = new EventWriter(this, "stdout"),

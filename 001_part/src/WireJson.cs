@@ -1,7 +1,7 @@
 /*
- * Turns plain .NET values (null, strings, bools, ints, longs, doubles, string-keyed dictionaries
- * and other enumerables) into compact UTF-8 JSON by walking them recursively. Anything else throws
- * InvalidOperationException.
+ * Turns plain .NET values (null, strings, bools, ints, longs, doubles, string-keyed dictionaries,
+ * other enumerables and a bare object as {}) into compact UTF-8 JSON by walking them recursively.
+ * Anything else throws InvalidOperationException.
  */
 using System.Text;
 using System.Text.Json;
@@ -48,6 +48,8 @@ static class WireJson
                 writer.WriteStartArray();
                 foreach (var item in items) Write(writer, item);
                 writer.WriteEndArray(); break;
+            // A bare object, such as the debug adapter's new() bodies, is an empty JSON object.
+            case object empty when empty.GetType() == typeof(object): writer.WriteStartObject(); writer.WriteEndObject(); break;
             default: throw new InvalidOperationException("A CLI protocol value is not plain JSON data.");
         }
     }

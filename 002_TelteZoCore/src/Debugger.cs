@@ -52,6 +52,9 @@ public sealed class ScriptDebugger
     /// </summary>
     private int targetDepth;
     private bool pauseRequested;
+    /// <summary>Breakpoints registered before `Configure`; they join the set when it runs.</summary>
+    private readonly List<ScriptBreakpoint> pending = [];
+    private bool terminated;
     private long sequence;
     private bool attached;
     private ScriptDebugSnapshot? current;
@@ -64,6 +67,9 @@ public sealed class ScriptDebugger
             lock (gate) return current;
         }
     }
+
+    /// <summary>The frames of the current stop, top frame first; empty when nothing is stopped.</summary>
+    public IReadOnlyList<ScriptDebugFrame> CurrentFrames => Current?.Frames ?? Array.Empty<ScriptDebugFrame>();
 
     /// <summary>Called once per stop before waiting for an action.</summary>
     public event Action<ScriptDebugSnapshot>? Stopped;
@@ -78,6 +84,58 @@ public sealed class ScriptDebugger
         if (batch.Length > 10_000 || batch.Any(value => value is null || string.IsNullOrEmpty(value.File) || value.Line < 1))
             throw new ArgumentException("Breakpoints require a file and positive line; at most 10,000 are supported.", nameof(values));
         lock (gate) breakpoints = batch.Distinct().ToArray();
+    }
+
+    /// <summary>Adds one breakpoint; before configuration it waits until `Configure`.</summary>
+    public void Register(ScriptBreakpoint point, bool configured)
+    {
+        if (configured) SetBreakpoints(Breakpoints().Append(point));
+        else lock (gate) pending.Add(point);
+    }
+
+    /// <summary>Removes one breakpoint, pending or active.</summary>
+    public void Unregister(ScriptBreakpoint point)
+    {
+        lock (gate) pending.Remove(point);
+        SetBreakpoints(Breakpoints().Where(value => value != point));
+    }
+
+    /// <summary>Marks configuration done, activating the pending breakpoints.</summary>
+    public void Configure()
+    {
+        ScriptBreakpoint[] waiting;
+        lock (gate)
+        {
+            waiting = pending.ToArray();
+            pending.Clear();
+        }
+        SetBreakpoints(Breakpoints().Concat(waiting));
+    }
+
+    /// <summary>
+    /// The variables of a stopped frame, counted from the bottom frame; `root` reads the bottom
+    /// frame.
+    /// </summary>
+    public IReadOnlyList<ScriptDebugVariable> Variables(int frameIndex, bool root)
+    {
+        IReadOnlyList<ScriptDebugFrame> frames = CurrentFrames;
+        int index = frames.Count - 1 - (root ? 0 : frameIndex);
+        return index >= 0 && index < frames.Count ? frames[index].Variables : Array.Empty<ScriptDebugVariable>();
+    }
+
+    public bool Continue() => Resume(ScriptDebugResume.Continue);
+    public bool StepIn() => Resume(ScriptDebugResume.StepInto);
+    public bool StepOver() => Resume(ScriptDebugResume.StepOver);
+    public bool StepOut() => Resume(ScriptDebugResume.StepOut);
+
+    /// <summary>Ends the run: a stopped run at once, a running one at its next checkpoint.</summary>
+    public void Terminate()
+    {
+        lock (gate)
+        {
+            terminated = true;
+            resume?.TrySetResult(ScriptDebugResume.Continue);
+        }
     }
 
     /// <summary>Requests a stop at the next checkpoint.</summary>
@@ -131,6 +189,7 @@ public sealed class ScriptDebugger
         TaskCompletionSource<ScriptDebugResume> waiting;
         lock (gate)
         {
+            if (terminated) throw Terminated(span);
             // A pause request wins over a breakpoint, and both win over stepping. StepInto stops
             // at any checkpoint, while StepOver and StepOut compare the depth against
             // `targetDepth`.
@@ -161,6 +220,7 @@ public sealed class ScriptDebugger
             ScriptDebugResume action = await waiting.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
             lock (gate)
             {
+                if (terminated) throw Terminated(span);
                 mode = action;
                 targetDepth = depth;
             }
@@ -177,6 +237,13 @@ public sealed class ScriptDebugger
         }
     }
 
+    private ScriptBreakpoint[] Breakpoints()
+    {
+        lock (gate) return breakpoints;
+    }
+
+    private static TeltezoException Terminated(SourceSpan span) => new("TL2094", "Script execution was cancelled.", span);
+
     private static bool SameFile(string left, string right) =>
         string.Equals(left, right,
             OperatingSystem.IsWindows()
@@ -184,4 +251,12 @@ public sealed class ScriptDebugger
             && !right.StartsWith("pkg://", StringComparison.Ordinal)
                 ? StringComparison.OrdinalIgnoreCase
                 : StringComparison.Ordinal);
+}
+
+public enum ScriptDebugResume
+{
+    Continue,
+    StepInto,
+    StepOver,
+    StepOut
 }

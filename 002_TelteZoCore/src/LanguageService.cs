@@ -70,6 +70,53 @@ public static class LanguageService
         return index.Result(line, column, diagnostics, recovered);
     }
 
+    /// <summary>
+    /// Parses copies of the text in which broken lines are blanked with spaces, so every span keeps
+    /// its line and column, and the brackets still open are closed at the end. When the cursor's
+    /// line does not parse alone, it is taken for the statement being typed and blanked first on an
+    /// error at or after it; otherwise the nearest line at or above the error that still holds text
+    /// is blanked. Gives up with null after 32 attempts or when no statement is left.
+    /// </summary>
+    private static Script? Recover(string text, string id, int line, int column)
+    {
+        var chars = text.ToCharArray();
+        string Closed(string source)
+        {
+            var open = new Stack<string>();
+            try
+            {
+                foreach (var token in new Lexer(source, id).Scan().Where(t => t.Kind == TokenKind.Operator))
+                    if (token.Text is "(" or "[" or "{") open.Push(token.Text == "(" ? ")" : token.Text == "[" ? "]" : "}");
+                    else if (token.Text is ")" or "]" or "}") open.TryPop(out _);
+            }
+            catch (TeltezoException) { }
+            return source + string.Concat(open);
+        }
+        bool Blank(int offset)
+        {
+            bool changed = false;
+            for (int i = offset > 0 ? Array.LastIndexOf(chars, '\n', offset - 1) + 1 : 0; i < chars.Length && chars[i] != '\n'; i++)
+                if (!char.IsWhiteSpace(chars[i])) { chars[i] = ' '; changed = true; }
+            return changed;
+        }
+        bool typing = false;
+        try { Parser.Parse(Closed(text.Split('\n').ElementAtOrDefault(line - 1) ?? ""), id); }
+        catch (TeltezoException) { typing = true; }
+        for (int attempt = 0; attempt < 32; attempt++)
+        {
+            try { var script = Parser.Parse(Closed(new string(chars)), id); return script.Statements.Count > 0 ? script : null; }
+            catch (TeltezoException e)
+            {
+                if (typing && e.Span.Line >= line && Blank(Offset(text, line, column))) continue;
+                int end = text.IndexOf('\n', Offset(text, e.Span.Line, 1));
+                int last = Array.FindLastIndex(chars, end < 0 ? chars.Length - 1 : end, c => !char.IsWhiteSpace(c));
+                if (last < 0) return null;
+                Blank(last);
+            }
+        }
+        return null;
+    }
+
     private static int Offset(string text, int line, int column)
     {
         int offset = 0;
@@ -165,7 +212,7 @@ public static class LanguageService
             // lexing failed, tokens is empty and no ends are known.
             foreach (var token in tokens)
             {
-                if (token.Kind != TokenKind.Symbol) continue;
+                if (token.Kind != TokenKind.Operator) continue;
                 if (token.Text == "{") stack.Push(Position(token.Span));
                 else if (token.Text == "}" && stack.TryPop(out int opening)) blockEnds[opening] = Position(token.Span) + 1;
             }
