@@ -48,7 +48,8 @@ public class HostTests
         Assert.Equal("TL2081", instance.TryInvoke("fail").Diagnostic!.Code);
         var error = instance.TryInvoke("oops");
         Assert.False(error.Success);
-        Assert.StartsWith("TL2", error.Diagnostic!.Code);
+        Assert.Equal("TL2010", error.Diagnostic!.Code);
+        Assert.StartsWith("oops at ", error.Diagnostic.CallStack[0]);
         Assert.True(instance.TryInvoke("half", [3.0]).Success);
     }
 
