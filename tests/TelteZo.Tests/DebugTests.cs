@@ -118,8 +118,9 @@ public class DebugTests
 
         Assert.Equal("breakpoint", client.Stopped());
         Assert.Equal(new[] { "main main.teltezo:5" }, client.Stack());
-        Assert.Equal("Globals", client.Variables(1).Scope);
-        Assert.Contains("a=2:number", client.Variables(1).Values);
+        var entry = client.Variables(1);
+        Assert.Equal("Globals", entry.Scope);
+        Assert.Contains("a=2:number", entry.Values);
         client.Request("next");
         Assert.Equal("step", client.Stopped());
         Assert.Equal(new[] { "main main.teltezo:6" }, client.Stack());
