@@ -447,7 +447,7 @@ public static class LanguageService
             var editorTokens = tokens.Where(t => t.Kind != TokenKind.End && t.Kind != TokenKind.Documentation).ToArray();
             // Takes the token covering the cursor, else the last token starting before it. A
             // cursor just after "foo" is not inside it but still picks it through the fallback.
-            int current0 = Array.FindIndex(editorTokens, t => Position(t.Span) <= cursor && cursor < Position(t.Span) + t.Span.Length);
+            int current0 = Array.FindIndex(editorTokens, t => t.Kind != TokenKind.Newline && Position(t.Span) <= cursor && cursor < Position(t.Span) + t.Span.Length);
             if (current0 < 0) current0 = Array.FindLastIndex(editorTokens, t => Position(t.Span) < cursor);
             Token? token = current0 >= 0 ? editorTokens[current0] : null;
             string word = token?.Kind == TokenKind.Identifier ? token.Text : "";
@@ -457,7 +457,7 @@ public static class LanguageService
             var completions = visible.Values.Select(b => b.Symbol).ToArray();
             // A dot is either the current token or the one just before it. Example: "m.fo" with
             // the cursor in fo gives memberStart 1, pointing at the dot.
-            int memberStart = token?.Text == "." ? current0 : current0 > 0 && editorTokens[current0 - 1].Text == "." ? current0 - 1 : -1;
+            int memberStart = token?.Text == "." ? current0 : current0 > 0 && token?.Kind != TokenKind.Newline && editorTokens[current0 - 1].Text == "." ? current0 - 1 : -1;
             if (memberStart >= 0)
             {
                 completions = [];
