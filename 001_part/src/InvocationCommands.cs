@@ -24,7 +24,7 @@ static class InvocationCommands
         Console.CancelKeyPress += onCancel;
         try
         {
-            var host = new RuntimeHost(services: new(Environment.CurrentDirectory, scriptArgs));
+            var host = new RuntimeHost(services: new(Environment.CurrentDirectory, scriptArgs, fileSystem: new LocalTextFileSystem()));
             var program = ScriptProgram.Load(path, host, CliTools.SourceFor(path));
             using var instance = program.CreateInstance(new() { Engine = engine, MaxSteps = maxSteps }, cancellation.Token);
             // GetAwaiter().GetResult() blocks and rethrows the task's own exception rather than an

@@ -79,7 +79,7 @@ partial class Program
     /// Console.In is passed only when input is allowed; otherwise the services get null.
     /// </summary>
     internal static RuntimeHost Runtime(string[] arguments, bool allowInput) =>
-        new(services: new(Environment.CurrentDirectory, arguments, allowInput ? Console.In : null));
+        new(services: new(Environment.CurrentDirectory, arguments, allowInput ? Console.In : null, new LocalTextFileSystem()));
 
     internal static void Diagnostic(TeltezoException ex, IReadOnlyDictionary<string, string> sources)
     {

@@ -38,6 +38,17 @@ public class CliTests
     }
 
     [Fact]
+    public void RunAndInvokeGiveScriptsTheFileSystem()
+    {
+        var script = Scripts.Write("use \"std:fs\" as fs\nuse \"std:env\" as env\nexport paw read() { return fs.read_text(env.args()[0]).value }\nfs.write_text(env.args()[0], \"saved\")\n");
+        var note = Path.Combine(Path.GetDirectoryName(script)!, "note.txt");
+        Assert.Equal(0, Cli.Run("", "run", script, "--", note).Exit);
+        Assert.Equal("saved", File.ReadAllText(note));
+        File.Delete(note);
+        Assert.Equal((0, "\"saved\"\n", ""), Cli.Run("", "invoke", script, "read", "--", note));
+    }
+
+    [Fact]
     public void InvokeRejectsRepeatedAndUnknownOptions()
     {
         var main = Path.Combine(Path.GetDirectoryName(Project())!, "api.teltezo");
