@@ -514,15 +514,16 @@ public sealed partial class Interpreter
         {
             var dictionary = RequireDictionary(args[0], at);
             string key = RequireText(args[1], at);
-            int index = dictionary.Entries.ToList().FindIndex(entry => Equal(entry.Key, key));
+            var entries = dictionary.Entries.ToArray();
+            int index = Array.FindIndex(entries, entry => Equal(entry.Key, key));
             Tick(at);
             // Removing an absent key returns the same dictionary instance instead of a copy.
             if (index < 0) return dictionary;
             var retained = new KeyValuePair<string, object?>[dictionary.Entries.Count - 1];
-            Array.Copy(dictionary.Entries.ToArray(), retained, index);
+            Array.Copy(entries, retained, index);
             // Copies the entries after the removed index one slot left, so insertion order is
             // preserved.
-            Array.Copy(dictionary.Entries.ToArray(), index + 1, retained, index,
+            Array.Copy(entries, index + 1, retained, index,
                 dictionary.Entries.Count - index - 1);
             return new DictionaryValue(retained);
         });
