@@ -123,9 +123,16 @@ public sealed class ScriptDebugger
         return index >= 0 && index < frames.Count ? frames[index].Variables : Array.Empty<ScriptDebugVariable>();
     }
 
+    /// <summary>Runs on until a breakpoint or pause. False means nothing was paused.</summary>
     public bool Continue() => Resume(ScriptDebugResume.Continue);
+
+    /// <summary>Stops at the next checkpoint, inside a call too. False means nothing was paused.</summary>
     public bool StepIn() => Resume(ScriptDebugResume.StepInto);
+
+    /// <summary>Stops at the next checkpoint no deeper than this one. False means nothing was paused.</summary>
     public bool StepOver() => Resume(ScriptDebugResume.StepOver);
+
+    /// <summary>Stops at the next checkpoint in a calling frame. False means nothing was paused.</summary>
     public bool StepOut() => Resume(ScriptDebugResume.StepOut);
 
     /// <summary>Ends the run: a stopped run at once, a running one at its next checkpoint.</summary>

@@ -164,8 +164,9 @@ public sealed partial class Interpreter
         executionCancellation = default;
     }
     /// <summary>
-    /// Builds a standard module from its id: dict, json and value have their own builders, while
-    /// the rest register fixed-arity builtins through Export, and an unknown id fails with TL2070.
+    /// Builds a standard module from its id: dict, json and value have their own builders, std:list
+    /// and std:text split/join register through ListTextExports.Add, the rest register fixed-arity
+    /// builtins through Export, and an unknown id fails with TL2070.
     /// </summary>
     private ModuleValue CreateStandardModule(ModuleUnit unit)
     {
@@ -224,7 +225,6 @@ public sealed partial class Interpreter
                 lists.Add("slice", 3, lists.Slice);
                 break;
             case "std:text":
-                var texts = new ListTextExports { exports = exports, unit = unit, interpreter = this };
                 Export("replace", 3, ReplaceText);
                 Export("lower", 1, (args, at) => ChangeTextCase(args[0], at, upper: false));
                 Export("upper", 1, (args, at) => ChangeTextCase(args[0], at, upper: true));
@@ -234,6 +234,7 @@ public sealed partial class Interpreter
                 Export("ends_with", 2, (args, at) => RequireText(args[0], at).EndsWith(RequireText(args[1], at), StringComparison.Ordinal));
                 Export("trim", 1, (args, at) => RequireText(args[0], at).Trim());
                 Export("contains", 2, (args, at) => RequireText(args[0], at).Contains(RequireText(args[1], at), StringComparison.Ordinal));
+                var texts = new ListTextExports { exports = exports, unit = unit, interpreter = this };
                 texts.Add("split", 2, texts.Split);
                 texts.Add("join", 2, texts.Join);
                 break;
@@ -376,9 +377,9 @@ public sealed partial class Interpreter
             if (!moduleValues[program.Entry.Id].TryGet(name, out object? value) ||
                 value is not (UserFunction or VmClosure))
                 throw Fail("TL2100", "The exported test function is unavailable.", function.Span);
-            // Tree walking runs through Call, while the VM engines await RunVmAsync with stack
-            // growth and cancellation thread affinity turned on, both of which the synchronous
-            // RunVm path turns off.
+            // Tree walking runs through Call, while the VM engines await RunVmAsync with suspension
+            // allowed and the entry task unwrapped, both of which the synchronous RunVm path turns
+            // off.
             object? result = engine == ExecutionEngine.Tree
                 ? Call(value, Array.Empty<object?>(), function.Span)
                 : await RunVmAsync(null, value, Array.Empty<object?>(), function.Span, allowSuspension: true, unwrapEntryTask: true)
@@ -529,8 +530,8 @@ public sealed partial class Interpreter
         return RunVm(null, callable, arguments, at);
     }
     /// <summary>
-    /// Drives the async VM loop synchronously with stack growth and thread affinity off; if the
-    /// loop suspends, it throws rather than blocking on the pending task.
+    /// Drives the async VM loop synchronously with suspension and entry task unwrapping off; if
+    /// the loop suspends, it throws rather than blocking on the pending task.
     /// </summary>
     private object? RunVm(VmCodeFrame? entry, object? callable, IReadOnlyList<object?>? arguments, SourceSpan callAt)
     {

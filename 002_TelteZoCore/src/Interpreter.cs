@@ -163,7 +163,7 @@ public sealed partial class Interpreter
                 debugAttached = true;
             }
             // The tree engine calls synchronously. The VM path is awaited with suspension allowed
-            // and a cleared stack.
+            // and the entry task unwrapped.
             object? value = engine == ExecutionEngine.Tree
                 ? Call(exported, callArguments, at)
                 : await RunVmAsync(null, exported, callArguments, at, allowSuspension: true, unwrapEntryTask: true).ConfigureAwait(false);
@@ -514,16 +514,15 @@ public sealed partial class Interpreter
         {
             var dictionary = RequireDictionary(args[0], at);
             string key = RequireText(args[1], at);
-            var entries = dictionary.Entries.ToArray();
-            int index = Array.FindIndex(entries, entry => Equal(entry.Key, key));
+            int index = dictionary.Entries.ToList().FindIndex(entry => Equal(entry.Key, key));
             Tick(at);
             // Removing an absent key returns the same dictionary instance instead of a copy.
             if (index < 0) return dictionary;
             var retained = new KeyValuePair<string, object?>[dictionary.Entries.Count - 1];
-            Array.Copy(entries, retained, index);
+            Array.Copy(dictionary.Entries.ToArray(), retained, index);
             // Copies the entries after the removed index one slot left, so insertion order is
             // preserved.
-            Array.Copy(entries, index + 1, retained, index,
+            Array.Copy(dictionary.Entries.ToArray(), index + 1, retained, index,
                 dictionary.Entries.Count - index - 1);
             return new DictionaryValue(retained);
         });
