@@ -415,7 +415,7 @@ public sealed class Parser
         {
             throw new TeltezoException("TL1004", "Record fields and module exports are immutable. For records, create an updated record with 'with { field: value }'; module exports cannot be updated.", expression.Span);
         }
-        return new ExprStmt(expression, expression.Span);
+        return new ExprStmt(expression, start.Span);
     }
 
     /// <summary>

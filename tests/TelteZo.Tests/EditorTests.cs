@@ -131,6 +131,8 @@ public class EditorTests
         Assert.Equal(["x", "y"], target.GetProperty("parameters").EnumerateArray().Select(p => p.GetString()));
         target = Analyze(main, Main + "calc(first, 2)\n", 9, 8).Analysis.GetProperty("target");
         Assert.Equal(("first", "3:5+5"), (target.GetProperty("name").GetString(), Span(target)));
+        target = Analyze(main, Main + "later + first\n", 9, 1).Analysis.GetProperty("target");
+        Assert.Equal(("later", "8:5+5"), (target.GetProperty("name").GetString(), Span(target)));
         target = Analyze(main, Main + "u.greet(\"a\", \"!\")\n", 9, 4).Analysis.GetProperty("target");
         Assert.Equal(("greet", Path.Combine(Path.GetDirectoryName(main)!, "util.teltezo")), (target.GetProperty("name").GetString(), target.GetProperty("span").GetProperty("file").GetString()));
         Assert.Equal(JsonValueKind.Null, Analyze(main, Main, 9, 1).Analysis.GetProperty("target").ValueKind);
