@@ -2,18 +2,16 @@
  * Nested helpers for the interpreter's stack machine. They cover dictionary builtins that meter
  * each entry, a call-and-return core that keeps a value stack and a frame stack, a debug-frame
  * describer, print and warning builtins, and a wrapper that runs async native host functions. The
- * call helper's sf either pushes a frame or pushes a finished result, and se later pops that
+ * machine's Call either pushes a frame or pushes a finished result, and Return later pops that
  * frame. Both adjust the interpreter's shared callDepth and evaluationDepth, so every increment in
- * sf must be matched once, either on its own early paths, in its error handler or in se. Native
- * calls charge work to the interpreter's shared steps counter, which is capped by maxSteps.
+ * Call must be matched once, either on its own early paths, in its error handler or in Return.
+ * Native calls charge work to the interpreter's shared steps counter, which is capped by maxSteps.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Numerics;
-using System.Reflection.Emit;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,21 +20,19 @@ namespace TelteZo.Core;
 
 public sealed partial class Interpreter
 {
-    private sealed partial class aa
+    private sealed partial class DictionaryExports
     {
-        public Interpreter ro = null!;
-
         /// <summary>
         /// Collects the dictionary's values in the order Entries enumerates them. Tick is called
         /// once per entry so that large dictionaries count against the execution limit.
         /// </summary>
-        internal object ru(IReadOnlyList<object?> args, SourceSpan at)
+        internal object Values(IReadOnlyList<object?> args, SourceSpan at)
         {
             DictionaryValue dictionary = RequireDictionary(args[0], at);
             var values = new List<object?>(dictionary.Entries.Count);
             foreach (KeyValuePair<string, object?> entry in dictionary.Entries)
             {
-                ro.Tick(at);
+                interpreter.Tick(at);
                 values.Add(entry.Value);
             }
 
@@ -47,13 +43,13 @@ public sealed partial class Interpreter
         /// Builds one two-element list per entry, so a dictionary holding "a" mapped to 1 yields a
         /// list containing ["a", 1]. Each entry costs one Tick.
         /// </summary>
-        internal object rv(IReadOnlyList<object?> args, SourceSpan at)
+        internal object Entries(IReadOnlyList<object?> args, SourceSpan at)
         {
             DictionaryValue dictionary = RequireDictionary(args[0], at);
             var pairs = new List<object?>(dictionary.Entries.Count);
             foreach (KeyValuePair<string, object?> entry in dictionary.Entries)
             {
-                ro.Tick(at);
+                interpreter.Tick(at);
                 pairs.Add(new List<object?> { entry.Key, entry.Value });
             }
 
@@ -65,17 +61,17 @@ public sealed partial class Interpreter
     /// Holds the machine's value stack and frame stack, the owning interpreter, and the result that
     /// is set once the outermost frame finishes.
     /// </summary>
-    private sealed class ae
+    private sealed class VmMachine
     {
         public List<object?> values;
         public List<VmFrame> frames;
-        public Interpreter sc;
+        public Interpreter interpreter;
         public object? result;
 
         /// <summary>
         /// Pops the top of the value stack. On an empty stack the index is -1, and List throws.
         /// </summary>
-        internal object? sd()
+        internal object? Pop()
         {
             int index = values.Count - 1;
             object? result = values[index];
@@ -88,12 +84,12 @@ public sealed partial class Interpreter
         /// function's declared return type, falling back to the function's span for errors. It then
         /// completes any task waiting on that frame and releases its locals.
         /// </summary>
-        internal void se(object? value)
+        internal void Return(object? value)
         {
             VmFrame frame = frames[^1];
             if (frame is VmCodeFrame codeFrame)
             {
-                sc.CheckAnnotatedValue(value, codeFrame.Function.ReturnType, codeFrame.Function.ReturnType?.Span ?? codeFrame.Function.Span);
+                interpreter.CheckAnnotatedValue(value, codeFrame.Function.ReturnType, codeFrame.Function.ReturnType?.Span ?? codeFrame.Function.Span);
                 VmTask? completionTask = codeFrame.CompletionTask;
                 if (completionTask is not null)
                 {
@@ -110,12 +106,12 @@ public sealed partial class Interpreter
                 values.RemoveRange(frame.StackBase, values.Count - frame.StackBase);
             }
 
-            sc.evaluationDepth = frame.DepthBase;
-            // Frames pushed by sf carry a call name, so this undoes the callDepth increment sf
+            interpreter.evaluationDepth = frame.DepthBase;
+            // Frames pushed by Call carry a call name, so this undoes the callDepth increment Call
             // made when it pushed them.
             if (frame.CallName is not null)
             {
-                sc.callDepth--;
+                interpreter.callDepth--;
             }
 
             frames.RemoveAt(frames.Count - 1);
@@ -132,11 +128,11 @@ public sealed partial class Interpreter
         }
 
         /// <summary>
-        /// Calls a closure or builtin. Early-finishing paths store the result the same way se does:
+        /// Calls a closure or builtin. Early-finishing paths store the result the same way Return does:
         /// into result when no frame is active, otherwise onto the value stack. Other paths push a
-        /// frame that se later unwinds.
+        /// frame that Return later unwinds.
         /// </summary>
-        internal void sf(object? value, IReadOnlyList<object?> args, SourceSpan at, bool executeAsync = false, VmTask? completionTask = null)
+        internal void Call(object? value, IReadOnlyList<object?> args, SourceSpan at, bool executeAsync = false, VmTask? completionTask = null)
         {
             if (value is not (VmClosure or Builtin))
             {
@@ -146,12 +142,12 @@ public sealed partial class Interpreter
             string name = value is VmClosure closure ? closure.Function.Name : ((Builtin)value).Name;
             // The depth is checked before it is incremented, so callDepth never exceeds
             // MaxCallDepth.
-            if (sc.callDepth >= MaxCallDepth)
+            if (interpreter.callDepth >= MaxCallDepth)
             {
                 throw Fail("TL2091", $"Maximum function call depth of {MaxCallDepth} reached.", at);
             }
 
-            sc.callDepth++;
+            interpreter.callDepth++;
             try
             {
                 (int minimum, int? maximum) = value is VmClosure function
@@ -176,7 +172,7 @@ public sealed partial class Interpreter
                     {
                         for (int i = 0; i < args.Count; i++)
                         {
-                            sc.CheckAnnotatedValue(args[i], vmFunction.Function.ParameterTypes.Count == 0 ? null : vmFunction.Function.ParameterTypes[i], at);
+                            interpreter.CheckAnnotatedValue(args[i], vmFunction.Function.ParameterTypes.Count == 0 ? null : vmFunction.Function.ParameterTypes[i], at);
                         }
                     }
 
@@ -185,8 +181,8 @@ public sealed partial class Interpreter
                     // depth increment is undone here.
                     if (vmFunction.Function.IsAsync && !executeAsync)
                     {
-                        var task = new VmTask(sc, vmFunction, args.ToArray());
-                        sc.callDepth--;
+                        var task = new VmTask(interpreter, vmFunction, args.ToArray());
+                        interpreter.callDepth--;
                         if (frames.Count == 0)
                         {
                             result = task;
@@ -198,9 +194,9 @@ public sealed partial class Interpreter
 
                         return;
                     }
-                    if (sc.TryJitCall(vmFunction, args, out object? jitResult))
+                    if (interpreter.TryJitCall(vmFunction, args, out object? jitResult))
                     {
-                        sc.callDepth--;
+                        interpreter.callDepth--;
                         if (frames.Count == 0)
                         {
                             result = jitResult;
@@ -212,10 +208,10 @@ public sealed partial class Interpreter
 
                         return;
                     }
-                    // The frame's stack base is the current stack height, which lets se discard
+                    // The frame's stack base is the current stack height, which lets Return discard
                     // everything the call pushes. Each argument goes into its parameter's slot
                     // together with that parameter's annotation.
-                    var codeFrame = new VmCodeFrame(vmFunction.Image, vmFunction.Function, vmFunction.Captures, vmFunction.HostLiterals, null, values.Count, sc.evaluationDepth, name, at) { CompletionTask = completionTask };
+                    var codeFrame = new VmCodeFrame(vmFunction.Image, vmFunction.Function, vmFunction.Captures, vmFunction.HostLiterals, null, values.Count, interpreter.evaluationDepth, name, at) { CompletionTask = completionTask };
                     for (int i = 0; i < args.Count; i++)
                     {
                         codeFrame.Locals[vmFunction.Function.ParameterSlots[i]] = new Cell(args[i])
@@ -230,11 +226,11 @@ public sealed partial class Interpreter
 
                 var builtin = (Builtin)value;
                 // Builtins with no callback kind run inline. The others get a VmBuiltinFrame,
-                // which keeps the depth increment until se pops it.
+                // which keeps the depth increment until Return pops it.
                 if (builtin.CallbackKind == VmCallbackKind.None)
                 {
                     object? builtinResult = builtin.Body(args, at);
-                    sc.callDepth--;
+                    interpreter.callDepth--;
                     if (frames.Count == 0)
                     {
                         result = builtinResult;
@@ -247,14 +243,14 @@ public sealed partial class Interpreter
                     return;
                 }
 
-                frames.Add(new VmBuiltinFrame(builtin, args, values.Count, sc.evaluationDepth, at));
+                frames.Add(new VmBuiltinFrame(builtin, args, values.Count, interpreter.evaluationDepth, at));
             }
             catch (TeltezoException error)
             {
                 // Undoes the increment, appends "name at file:line:column" to the error's call
                 // stack and rethrows with the original trace. Each failing call level adds one
                 // such line as the error unwinds.
-                sc.callDepth--;
+                interpreter.callDepth--;
                 error.CallStack.Add($"{name} at {at.File}:{at.Line}:{at.Column}");
                 throw;
             }
@@ -264,41 +260,41 @@ public sealed partial class Interpreter
     /// <summary>
     /// Captures a span and the machine so the current frames can be described for debugging later.
     /// </summary>
-    private sealed class af
+    private sealed class VmFrameDescriber
     {
         public SourceSpan at;
-        public ae sg;
+        public VmMachine machine;
 
-        internal IReadOnlyList<ScriptDebugFrame> sh()
+        internal IReadOnlyList<ScriptDebugFrame> Describe()
         {
-            return sg.sc.DescribeVmFrames(sg.frames, at);
+            return machine.interpreter.DescribeVmFrames(machine.frames, at);
         }
     }
 
-    private sealed class am
+    private sealed class BuiltinRegistration
     {
         public Scope scope;
         public SourceSpan span;
-        public Interpreter sq;
+        public Interpreter interpreter;
 
-        internal void sr(string name, int min, int? max, Func<IReadOnlyList<object?>, SourceSpan, object?> body)
+        internal void Add(string name, int min, int? max, Func<IReadOnlyList<object?>, SourceSpan, object?> body)
         {
             // Registers a builtin in the scope under its own name with the given argument bounds.
             scope.Define(name, new Builtin(name, min, max, body), true, span);
         }
 
-        internal object? ss(IReadOnlyList<object?> args, SourceSpan at)
+        internal object? Purr(IReadOnlyList<object?> args, SourceSpan at)
         {
             // Writes all arguments, formatted together, as one line to the output writer and
             // returns null.
-            sq.output.WriteLine(FormatArguments(args, at));
+            interpreter.output.WriteLine(FormatArguments(args, at));
             return null;
         }
 
-        internal object? st(IReadOnlyList<object?> args, SourceSpan at)
+        internal object? Ears(IReadOnlyList<object?> args, SourceSpan at)
         {
             // Same as the print helper, but writes to the error writer with a "warning: " prefix.
-            sq.error.WriteLine("warning: " + FormatArguments(args, at));
+            interpreter.error.WriteLine("warning: " + FormatArguments(args, at));
             return null;
         }
     }
@@ -307,35 +303,35 @@ public sealed partial class Interpreter
     /// State for one native function call: the interpreter, the call site, a node counter, the
     /// argument copy and a cached step-charging callback.
     /// </summary>
-    private sealed class an
+    private sealed class NativeCall
     {
-        public Interpreter su;
+        public Interpreter interpreter;
         public SourceSpan at;
         public int nodes;
         public NativeFunction function;
         public object?[] copy;
-        public Action<int>? sv;
+        public Action<int>? chargeSteps;
 
-        internal object? sw(object? value)
+        internal object? ExportArgument(object? value)
         {
             // Exports one argument from depth 0. The ref counter is shared across every argument
             // of the call, so the node count covers all of them together.
-            return su.ExportNativeValue(value, at, 0, ref nodes);
+            return interpreter.ExportNativeValue(value, at, 0, ref nodes);
         }
 
-        internal async ValueTask<object?> sx(CancellationToken cancellationToken)
+        internal async ValueTask<object?> RunAsync(CancellationToken cancellationToken)
         {
-            // The step callback is created once and cached in sv. The host callback receives a
+            // The step callback is created once and cached in chargeSteps. The host callback receives a
             // read-only view of the copied arguments.
-            var context = new NativeCallContext(at, sv ??= sy, cancellationToken);
+            var context = new NativeCallContext(at, chargeSteps ??= ChargeSteps, cancellationToken);
             try
             {
                 object? native = await function.AsyncCallback!(context, copy.AsReadOnly()).ConfigureAwait(false);
                 // Cancellation is checked again after the await, before the result is imported
                 // with a fresh node count and an identity-based set.
-                su.CheckCancellation(at);
+                interpreter.CheckCancellation(at);
                 int importedNodes = 0;
-                return su.ImportNativeValue(native, at, 0, ref importedNodes, new HashSet<object>(ReferenceEqualityComparer.Instance));
+                return interpreter.ImportNativeValue(native, at, 0, ref importedNodes, new HashSet<object>(ReferenceEqualityComparer.Instance));
             }
             catch (TeltezoException)
             {
@@ -356,32 +352,19 @@ public sealed partial class Interpreter
             }
         }
 
-        internal void sy(int count)
+        internal void ChargeSteps(int count)
         {
-            su.CheckCancellation(at);
+            interpreter.CheckCancellation(at);
             // Comparing against the remaining budget avoids overflow in steps + count. With
             // maxSteps 1000 and steps 990, a count of 10 is allowed and brings steps to 1000,
             // while a count of 11 throws.
-            if (count > su.maxSteps - su.steps)
+            if (count > interpreter.maxSteps - interpreter.steps)
             {
-                throw Fail("TL2090", $"Execution limit of {su.maxSteps} evaluation steps reached.", at);
+                throw Fail("TL2090", $"Execution limit of {interpreter.maxSteps} evaluation steps reached.", at);
             }
 
-            su.steps += count;
+            interpreter.steps += count;
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct j
-    {
-        public ILGenerator il;
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private struct q
-    {
-        public Interpreter qt;
-        public SourceSpan at;
     }
 
     /// <summary>
@@ -395,7 +378,7 @@ public sealed partial class Interpreter
     }
 
     /// <summary>
-    /// None makes sf run a builtin inline. Every other kind makes sf push a VmBuiltinFrame instead.
+    /// None makes Call run a builtin inline. Every other kind makes Call push a VmBuiltinFrame instead.
     /// </summary>
     private enum VmCallbackKind
     {

@@ -202,9 +202,9 @@ public sealed partial class Interpreter
     {
         if (engine == ExecutionEngine.Tree)
             throw Fail("TL2130", "Async native functions require the vm or jit engine.", at);
-        var call = new an { su = this, at = at, function = function };
-        call.copy = arguments.Select(call.sw).ToArray();
-        return new VmTask(this, null, [], call.sx);
+        var call = new NativeCall { interpreter = this, at = at, function = function };
+        call.copy = arguments.Select(call.ExportArgument).ToArray();
+        return new VmTask(this, null, [], call.RunAsync);
     }
 
     /// <summary>
@@ -538,9 +538,9 @@ public sealed partial class Interpreter
             }
             return result;
         });
-        var dictionaryValues = new aa { ro = this };
-        Add("values", 1, dictionaryValues.ru);
-        Add("entries", 1, dictionaryValues.rv);
+        var dictionaryValues = new DictionaryExports { interpreter = this };
+        Add("values", 1, dictionaryValues.Values);
+        Add("entries", 1, dictionaryValues.Entries);
         return new ModuleValue(unit, exports);
     }
 
@@ -770,15 +770,15 @@ public sealed partial class Interpreter
 
     void AddBuiltins(Scope scope, SourceSpan span)
     {
-        var builtins = new am { scope = scope, span = span, sq = this };
+        var builtins = new BuiltinRegistration { scope = scope, span = span, interpreter = this };
         // Builtins are defined as constants, so scripts cannot reassign them in this scope.
         void Add(string name, int minimum, int? maximum, Func<IReadOnlyList<object?>, SourceSpan, object?> body)
-            => builtins.sr(name, minimum, maximum, body);
+            => builtins.Add(name, minimum, maximum, body);
 
         // Backend-specific Standard Library modules install native callbacks later; these ambient
         // builtins are portable and flow through the ordinary tree, VM, and JIT call machinery.
-        Add("purr", 0, null, builtins.ss);
-        Add("ears", 0, null, builtins.st);
+        Add("purr", 0, null, builtins.Purr);
+        Add("ears", 0, null, builtins.Ears);
         Add("len", 1, 1, (args, at) => args[0] switch
         {
             string text => (double)text.EnumerateRunes().Count(),

@@ -41,11 +41,11 @@ public sealed partial class Interpreter
         // run returns or throws.
         int initialCallDepth = callDepth, initialEvaluationDepth = evaluationDepth;
         object? result = null;
-        var machine = new ae { values = values, frames = frames, sc = this };
-        object? PopVmValue() => machine.sd();
-        void PopVmResult(object? value) => machine.se(value);
+        var machine = new VmMachine { values = values, frames = frames, interpreter = this };
+        object? PopVmValue() => machine.Pop();
+        void PopVmResult(object? value) => machine.Return(value);
         void PushVmValue(object? target, IReadOnlyList<object?> targetArguments, SourceSpan site, bool allowTrampoline, VmTask? completionTask = null) =>
-            machine.sf(target, targetArguments, site, allowTrampoline, completionTask);
+            machine.Call(target, targetArguments, site, allowTrampoline, completionTask);
 
         try
         {
@@ -143,7 +143,7 @@ public sealed partial class Interpreter
                         // attached.
                         if (allowSuspension && debugger != null)
                         {
-                            IReadOnlyList<ScriptDebugFrame> VmDebugFrames() => new af { at = at, sg = machine }.sh();
+                            IReadOnlyList<ScriptDebugFrame> VmDebugFrames() => new VmFrameDescriber { at = at, machine = machine }.Describe();
                             // Cancellation becomes TL2094 only when this run's token was
                             // triggered. Other callback failures are wrapped as TL2133, while
                             // TeltezoException and fatal runtime errors pass through unchanged.
