@@ -7,13 +7,52 @@
  * ScriptDiagnostic. Dispose works only when idle and frees the interpreter once.
  */
 using System.Runtime.ExceptionServices;
-namespace TelteZo.Core; public sealed class ScriptFunctionInfo{public string Name{get;}public int MinimumArguments{get;}public int?MaximumArguments{get;}public IReadOnlyList<string>Parameters{get;}public SourceSpan Span{get;}public bool IsAsync{get;internal init;}internal ScriptFunctionInfo(string name,int minimumArguments,int?maximumArguments,IReadOnlyList<string>parameters,SourceSpan span){Name=name;MinimumArguments=minimumArguments;MaximumArguments=maximumArguments;Span=span;Parameters=parameters is null?null:Array.AsReadOnly(parameters.ToArray());}}
+namespace TelteZo.Core;
+public sealed class ScriptFunctionInfo
+{
+    public string Name{get;}
+    public int MinimumArguments{get;}
+    public int?MaximumArguments{get;}
+    public IReadOnlyList<string>Parameters{get;}
+    public SourceSpan Span{get;}
+    public bool IsAsync{get;internal init;}
+    internal ScriptFunctionInfo(string name,int minimumArguments,int?maximumArguments,IReadOnlyList<string>parameters,SourceSpan span)
+    {
+        Name=name;
+        MinimumArguments=minimumArguments;
+        MaximumArguments=maximumArguments;
+        Span=span;
+        Parameters=parameters is null?null:Array.AsReadOnly(parameters.ToArray());
+    }
+}
 /// <summary>
 /// Both stacks are copied into new arrays, so later changes to the exception's lists do not reach
 /// the diagnostic.
 /// </summary>
-public sealed class ScriptDiagnostic{public string Code{get;}public string Message{get;}public SourceSpan Span{get;}public IReadOnlyList<string>CallStack{get;}public IReadOnlyList<string>ImportStack{get;}internal ScriptDiagnostic(TeltezoException exception){Code=exception.Code;Message=exception.Message;Span=exception.Span;CallStack=Array.AsReadOnly(exception.CallStack.ToArray());ImportStack=Array.AsReadOnly(exception.ImportStack.ToArray());}}
-public sealed class ScriptInvocationResult{public bool Success{get;}public object?Value{get;}public ScriptDiagnostic?Diagnostic{get;}internal ScriptInvocationResult(object?value){Success=true;Value=value;}internal ScriptInvocationResult(TeltezoException exception){Diagnostic=new(exception);}}
+public sealed class ScriptDiagnostic
+{
+    public string Code{get;}
+    public string Message{get;}
+    public SourceSpan Span{get;}
+    public IReadOnlyList<string>CallStack{get;}
+    public IReadOnlyList<string>ImportStack{get;}
+    internal ScriptDiagnostic(TeltezoException exception)
+    {
+        Code=exception.Code;
+        Message=exception.Message;
+        Span=exception.Span;
+        CallStack=Array.AsReadOnly(exception.CallStack.ToArray());
+        ImportStack=Array.AsReadOnly(exception.ImportStack.ToArray());
+    }
+}
+public sealed class ScriptInvocationResult
+{
+    public bool Success{get;}
+    public object?Value{get;}
+    public ScriptDiagnostic?Diagnostic{get;}
+    internal ScriptInvocationResult(object?value){Success=true;Value=value;}
+    internal ScriptInvocationResult(TeltezoException exception){Diagnostic=new(exception);}
+}
 /// <summary>Single-threaded retained interpreter. Concurrent and reentrant calls are rejected.</summary>
 public sealed class ScriptInstance:IDisposable
 {
@@ -38,7 +77,8 @@ public sealed class ScriptInstance:IDisposable
         // Marked executing during initialization; a throw moves it to disposed, so later calls get
         // TL2112 instead of reaching a released interpreter.
         state=1;
-        try{Functions=interpreter.InitializeInstance(program,cancellationToken);}catch{interpreter.ReleaseInstance();interpreter=null;state=2;throw;}
+        try{Functions=interpreter.InitializeInstance(program,cancellationToken);}
+        catch{interpreter.ReleaseInstance();interpreter=null;state=2;throw;}
         state=0;
     }
     public object?Invoke(string name,IReadOnlyList<object?>?arguments=null,CancellationToken cancellationToken=default)
@@ -98,11 +138,23 @@ public sealed class ScriptInstance:IDisposable
     /// Example: state 0 becomes 1 and the call proceeds; state 1 gives TL2111 and state 2 gives
     /// TL2112, both leaving state unchanged.
     /// </summary>
-    private void Enter(){int old=Interlocked.CompareExchange(ref state,1,0);if(old==2)throw LifecycleError("TL2112","This script instance has been disposed.");if(old!=0)throw LifecycleError("TL2111","This script instance is already executing. Concurrent and reentrant calls are not supported.");}
+    private void Enter()
+    {
+        int old=Interlocked.CompareExchange(ref state,1,0);
+        if(old==2)throw LifecycleError("TL2112","This script instance has been disposed.");
+        if(old!=0)throw LifecycleError("TL2111","This script instance is already executing. Concurrent and reentrant calls are not supported.");
+    }
     /// <summary>
     /// A second Dispose returns quietly; disposing mid-call throws and keeps the interpreter in
     /// place.
     /// </summary>
-    public void Dispose(){int old=Interlocked.CompareExchange(ref state,2,0);if(old==2)return;if(old!=0)throw LifecycleError("TL2111","Cannot dispose a script instance while it is executing.");interpreter!.ReleaseInstance();interpreter=null;}
+    public void Dispose()
+    {
+        int old=Interlocked.CompareExchange(ref state,2,0);
+        if(old==2)return;
+        if(old!=0)throw LifecycleError("TL2111","Cannot dispose a script instance while it is executing.");
+        interpreter!.ReleaseInstance();
+        interpreter=null;
+    }
     private TeltezoException LifecycleError(string code,string message)=>new(code,message,new(Program.EntryPath,1,1));
 }
