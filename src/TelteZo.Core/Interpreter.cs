@@ -447,7 +447,7 @@ public sealed partial class Interpreter
         {
             List<object?> pairs = RequireList(args[0], at);
             // Capacity is capped so a large input list does not preallocate more than 4096 slots.
-            var entries = new List<KeyValuePair<string, object?>>(Math.Min(pairs.Count, 4096));
+            var entries = new List<KeyValuePair<string, object?>>(Math.Min(pairs.Count, MaxDictionaryPairs));
             var positions = new Dictionary<string, int>(StringComparer.Ordinal);
             int totalBytes = 0;
             for (int index = 0; index < pairs.Count; index++)

@@ -124,7 +124,7 @@ public sealed partial class Interpreter
                     case BytecodeOp.EvaluateCapture:
                         {
                             Tick(at);
-                            if (evaluationDepth >= 64) throw Fail("TL2092", "Maximum evaluation nesting of 64 reached.", at);
+                            if (evaluationDepth >= MaxEvaluationDepth) throw Fail("TL2092", "Maximum evaluation nesting of 64 reached.", at);
                             var evaluated = instruction.Op switch
                             {
                                 BytecodeOp.EvaluateConstant => function.ReadOperand(instruction.A),
@@ -158,7 +158,7 @@ public sealed partial class Interpreter
                         Tick(at);
                         // The bound is checked before incrementing, so evaluationDepth never
                         // exceeds 64. LeaveExpression undoes the increment.
-                        if (evaluationDepth >= 64) throw Fail("TL2092", "Maximum evaluation nesting of 64 reached.", at);
+                        if (evaluationDepth >= MaxEvaluationDepth) throw Fail("TL2092", "Maximum evaluation nesting of 64 reached.", at);
                         evaluationDepth++;
                         break;
                     case BytecodeOp.LeaveExpression: evaluationDepth--; break;
