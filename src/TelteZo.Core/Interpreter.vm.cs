@@ -43,16 +43,16 @@ public sealed partial class Interpreter
         object? result = null;
         var machine = new VmMachine { values = values, frames = frames, interpreter = this };
         object? PopVmValue() => machine.Pop();
-        void PopVmResult(object? value) => machine.Return(value);
-        void PushVmValue(object? target, IReadOnlyList<object?> targetArguments, SourceSpan site, bool allowTrampoline, VmTask? completionTask = null) =>
-            machine.Call(target, targetArguments, site, allowTrampoline, completionTask);
+        void ReturnVm(object? value) => machine.Return(value);
+        void CallVm(object? target, IReadOnlyList<object?> targetArguments, SourceSpan site, bool executeAsync, VmTask? completionTask = null) =>
+            machine.Call(target, targetArguments, site, executeAsync, completionTask);
 
         try
         {
-            // With no entry frame, PushVmValue begins the call. Nothing is executed here; the loop
+            // With no entry frame, CallVm begins the call. Nothing is executed here; the loop
             // does the work.
             if (entry != null) frames.Add(entry);
-            else PushVmValue(callable, arguments, callAt, unwrapEntryTask);
+            else CallVm(callable, arguments, callAt, unwrapEntryTask);
 
             // Each pass performs exactly one step: a whole non-callback builtin, one callback step
             // of a builtin, or one bytecode instruction.
@@ -64,7 +64,7 @@ public sealed partial class Interpreter
                     // once and its frame is completed in the same pass.
                     if (builtinFrame.Builtin.CallbackKind == VmCallbackKind.None)
                     {
-                        PopVmResult(builtinFrame.Builtin.Body(builtinFrame.Arguments, builtinFrame.CallSite));
+                        ReturnVm(builtinFrame.Builtin.Body(builtinFrame.Arguments, builtinFrame.CallSite));
                         continue;
                     }
 
@@ -79,7 +79,7 @@ public sealed partial class Interpreter
                         // Otherwise Index moves on to the next item.
                         if (AcceptVmCallback(builtinFrame, PopVmValue(), out var continued))
                         {
-                            PopVmResult(continued);
+                            ReturnVm(continued);
                             continue;
                         }
                         builtinFrame.Index++;
@@ -88,7 +88,7 @@ public sealed partial class Interpreter
                     // without calling the callback.
                     if (builtinFrame.Index == builtinFrame.Items.Count)
                     {
-                        PopVmResult(FinishVmBuiltin(builtinFrame));
+                        ReturnVm(FinishVmBuiltin(builtinFrame));
                         continue;
                     }
 
@@ -100,7 +100,7 @@ public sealed partial class Interpreter
                     // A fold passes the accumulator then the item; other kinds pass the item
                     // alone. A fold over [1, 2] starting at 0 first calls the callback with (0,
                     // 1).
-                    PushVmValue(builtinFrame.Callback,
+                    CallVm(builtinFrame.Callback,
                         builtinFrame.Builtin.CallbackKind == VmCallbackKind.Fold ? new[] { builtinFrame.Accumulator!, item } : new[] { item },
                         builtinFrame.CallSite, false);
                     continue;
@@ -255,7 +255,7 @@ public sealed partial class Interpreter
                     case BytecodeOp.Call:
                         var callArguments = new object?[instruction.A];
                         for (int i = callArguments.Length - 1; i >= 0; i--) callArguments[i] = PopVmValue();
-                        PushVmValue(RequireCallable(PopVmValue(), at), callArguments, at, allowTrampoline: false);
+                        CallVm(RequireCallable(PopVmValue(), at), callArguments, at, executeAsync: false);
                         break;
                     case BytecodeOp.Await:
                         if (!allowSuspension) throw Fail("TL2130", "await requires asynchronous invocation (InvokeAsync or teltezo invoke).", at);
@@ -279,7 +279,7 @@ public sealed partial class Interpreter
                             // completion target. If starting that call fails, the task is recorded
                             // as failed so later awaits rethrow the same diagnostic. Native tasks
                             // are awaited asynchronously instead.
-                            if (awaited.Function is { } suspendedFunction) { try { PushVmValue(suspendedFunction, awaited.Arguments, at, true, awaited); } catch (TeltezoException failure) { awaited.Failure = CopyDiagnostic(failure); awaited.Completed = true; awaited.Running = false; throw; } }
+                            if (awaited.Function is { } suspendedFunction) { try { CallVm(suspendedFunction, awaited.Arguments, at, true, awaited); } catch (TeltezoException failure) { awaited.Failure = CopyDiagnostic(failure); awaited.Completed = true; awaited.Running = false; throw; } }
                             else values.Add(await AwaitNativeTask(awaited, at).ConfigureAwait(false));
                         }
                         break;
@@ -291,8 +291,8 @@ public sealed partial class Interpreter
                     case BytecodeOp.Return:
                     case BytecodeOp.Finish:
                         // Return and Finish behave the same here: the single result value is
-                        // handed to PopVmResult, which completes the current frame.
-                        PopVmResult(PopVmValue());
+                        // handed to ReturnVm, which completes the current frame.
+                        ReturnVm(PopVmValue());
                         break;
                     case BytecodeOp.UnwindJump:
                         var unwind = (BytecodeUnwind)function.ReadOperand(instruction.A);
