@@ -74,9 +74,9 @@ public sealed partial class Interpreter
         internal object? Pop()
         {
             int index = values.Count - 1;
-            object? result = values[index];
+            object? value = values[index];
             values.RemoveAt(index);
-            return result;
+            return value;
         }
 
         /// <summary>

@@ -170,10 +170,10 @@ public sealed partial class Interpreter
             // Cancellation is checked again after the call returns, so a result that arrives after
             // cancellation is not exported.
             CheckCancellation(at);
-            int depth = 0;
-            // The depth counter starts at zero and is passed by reference, so nesting is tracked
-            // across the whole exported value.
-            return ExportNativeValue(value, at, 0, ref depth);
+            int nodes = 0;
+            // The node counter starts at zero and is passed by reference, so the node count covers
+            // the whole exported value.
+            return ExportNativeValue(value, at, 0, ref nodes);
         }
         catch (TeltezoException caught) when (caught.ImportStack.Count == 0)
         {
@@ -369,13 +369,13 @@ public sealed partial class Interpreter
             }
             (sorted, buffer) = (buffer, sorted);
         }
-        var observable = new List<object?>(sorted.Length);
+        var ordered = new List<object?>(sorted.Length);
         foreach (SortItem item in sorted)
         {
             Tick(at);
-            observable.Add(item.Value);
+            ordered.Add(item.Value);
         }
-        return observable;
+        return ordered;
     }
 
     /// <summary>
@@ -538,9 +538,9 @@ public sealed partial class Interpreter
             }
             return result;
         });
-        var dictionaryValues = new DictionaryExports { interpreter = this };
-        Add("values", 1, dictionaryValues.Values);
-        Add("entries", 1, dictionaryValues.Entries);
+        var dictionaryExports = new DictionaryExports { interpreter = this };
+        Add("values", 1, dictionaryExports.Values);
+        Add("entries", 1, dictionaryExports.Entries);
         return new ModuleValue(unit, exports);
     }
 
