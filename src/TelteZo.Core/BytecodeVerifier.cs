@@ -24,13 +24,13 @@ internal static class BytecodeVerifier
         // Image-level failures, raised before any function span is available, are all reported
         // against this fixed span.
         var span = new SourceSpan("<bytecode>", 1, 1, 1);
-        Require(image.Functions.Count > 0 && image.Functions.Count <= 65536,
+        Require(image.Functions.Count > 0 && image.Functions.Count <= BytecodeCompiler.MaxFunctions,
                 "Invalid function table size.",
                 span);
         // Indexing is in range because the count check above guarantees at least one function.
         var entry = image.Functions[0];
         Require(entry is not null && entry.IsEntry, "The first function must be an entry function.", span);
-        Require(image.HostLiteralCount is >= 0 and <= 1_000_000,
+        Require(image.HostLiteralCount is >= 0 and <= BytecodeCompiler.MaxOperands,
                 "Invalid host literal input count.",
                 span);
 
@@ -47,20 +47,20 @@ internal static class BytecodeVerifier
         long instructions = 0;
         // The metadata budget starts from the host literal count, so host inputs and table entries
         // share one 1,000,000 limit.
-        long sideWork = image.HostLiteralCount;
+        long metadata = image.HostLiteralCount;
         for (var index = 0; index < image.Functions.Count; index++)
         {
             var function = image.Functions[index] ?? throw Failure("Null function descriptor.", span);
             instructions += function.InstructionCount;
-            Require(instructions <= 1_000_000,
+            Require(instructions <= BytecodeCompiler.MaxInstructions,
                     "Instruction limit exceeded.",
                     function.Span);
-            sideWork += function.Locals.Count + function.Captures.Count + function.Operands.Count + function.Parameters.Count;
+            metadata += function.Locals.Count + function.Captures.Count + function.Operands.Count + function.Parameters.Count;
             foreach (var operand in function.Operands)
             {
                 // Field lists and pattern plans add their nested entry counts on top of the single
                 // entry the operand already counted above.
-                sideWork += operand switch
+                metadata += operand switch
                 {
                     BytecodeFields fields    => fields.Fields.Count,
                     BytecodePatternPlan plan => plan.Nodes.Count,
@@ -68,7 +68,7 @@ internal static class BytecodeVerifier
                 };
             }
 
-            Require(sideWork <= 1_000_000,
+            Require(metadata <= BytecodeCompiler.MaxMetadata,
                     "Metadata limit exceeded.",
                     function.Span);
             // Each function is verified right after its budgets pass, so later functions have not
@@ -90,16 +90,16 @@ internal static class BytecodeVerifier
         Require(function.IsEntry == (index == 0), "Only the first function may be an entry function.", at);
         // The stream must hold at least one instruction, and its byte length must be a whole
         // multiple of 13.
-        Require(function.InstructionCount > 0 && function.ByteLength % 13 == 0,
+        Require(function.InstructionCount > 0 && function.ByteLength % BytecodeFunction.InstructionWidth == 0,
                 "Invalid instruction stream length.",
                 at);
         // One span per instruction keeps the Spans[ip] lookups in the later passes in range.
         Require(function.Spans.Count == function.InstructionCount, "Instruction source map length mismatch.", at);
-        Require(function.Locals.Count <= 65536
-                && function.Captures.Count <= 65536,
+        Require(function.Locals.Count <= BytecodeCompiler.MaxSlots
+                && function.Captures.Count <= BytecodeCompiler.MaxSlots,
                 "Slot limit exceeded.",
                 at);
-        Require(function.Operands.Count <= 1_000_000,
+        Require(function.Operands.Count <= BytecodeCompiler.MaxOperands,
                 "Operand table limit exceeded.",
                 at);
         Require(function.Parameters.Count == function.ParameterSlots.Count, "Parameter slot table mismatch.", at);
@@ -513,11 +513,11 @@ internal static class BytecodeVerifier
             }
 
             reachableCount++;
-            foreach (var predecessor in successors[ip])
+            foreach (var successor in successors[ip])
             {
-                if (!IsSafePoint(predecessor, function))
+                if (!IsSafePoint(successor, function))
                 {
-                    dependencies[predecessor]++;
+                    dependencies[successor]++;
                 }
             }
         }
@@ -532,18 +532,18 @@ internal static class BytecodeVerifier
             }
         }
 
-        var checkedPaths = 0;
+        var orderedCount = 0;
         // Removing an instruction lowers the count of each successor it counted into, and a
         // successor reaching zero is queued. Instructions on a cycle with no checkpoint never
         // reach zero.
         while (queue.TryDequeue(out var ip))
         {
-            checkedPaths++;
-            foreach (var predecessor in successors[ip])
+            orderedCount++;
+            foreach (var successor in successors[ip])
             {
-                if (!IsSafePoint(predecessor, function) && --dependencies[predecessor] == 0)
+                if (!IsSafePoint(successor, function) && --dependencies[successor] == 0)
                 {
-                    queue.Enqueue(predecessor);
+                    queue.Enqueue(successor);
                 }
             }
         }
@@ -551,7 +551,7 @@ internal static class BytecodeVerifier
         // The counts differ exactly when some cycle among non-checkpoint instructions was never
         // drained. For example, a non-checkpoint instruction that jumps to itself keeps a count of
         // 1 and fails here.
-        Require(checkedPaths == reachableCount,
+        Require(orderedCount == reachableCount,
                 "A control-flow cycle has no execution checkpoint.",
                 function.Span);
     }
@@ -563,7 +563,7 @@ internal static class BytecodeVerifier
     private static void VerifyPattern(BytecodePatternPlan plan, BytecodeFunction function)
     {
         var count = plan.Nodes.Count;
-        Require(count > 0 && count <= 65536, "Invalid pattern operation table.", function.Span);
+        Require(count > 0 && count <= BytecodeCompiler.MaxSlots, "Invalid pattern operation table.", function.Span);
         var parentCount = new int[plan.Nodes.Count];
         for (var index = 0; index < plan.Nodes.Count; index++)
         {
@@ -594,8 +594,7 @@ internal static class BytecodeVerifier
 
             if (node.Op == BytecodePatternOp.Literal)
             {
-                var literal = node.Literal;
-                Require(literal is null or bool or double or string, "Invalid pattern literal object.", node.Span);
+                Require(node.Literal is null or bool or double or string, "Invalid pattern literal object.", node.Span);
             }
             else
             {
@@ -657,11 +656,11 @@ internal static class BytecodeVerifier
         Require(stack >= amount, "Operand stack underflow.", at);
 
     /// <summary>
-    /// An instruction counts as a checkpoint when its opcode's byte value falls in one of the
-    /// listed ranges; the cycle check requires every loop to contain one.
+    /// An instruction counts as a checkpoint when its opcode falls in one of the listed ranges;
+    /// the cycle check requires every loop to contain one.
     /// </summary>
     private static bool IsSafePoint(int ip, BytecodeFunction function) =>
-        (byte)function.Decode(ip).Op is <= 1 or (>= 48 and <= 50) or (>= 52 and <= 55);
+        function.Decode(ip).Op is <= BytecodeOp.EnterExpression or (>= BytecodeOp.PatternPreflight and <= BytecodeOp.PatternMatch) or (>= BytecodeOp.EvaluateConstant and <= BytecodeOp.EvaluateCapture);
 
     private static void RequireLocal(int slot, BytecodeFunction function, SourceSpan at) =>
         Require(slot >= 0 && slot < function.Locals.Count, "Invalid local slot.", at);
