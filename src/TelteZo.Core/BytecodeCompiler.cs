@@ -560,16 +560,16 @@ internal static class BytecodeCompiler
                         declarations);
                     // The same pooled plan serves the preflight before the value and the
                     // declaration after it.
-                    int pool = Pool(plan);
+                    int operand = Pool(plan);
                     Emit(
                         BytecodeOp.PatternPreflight,
                         destructure.Pattern.Span,
-                        pool);
+                        operand);
                     Expression(destructure.Value);
                     Emit(
                         BytecodeOp.PatternDeclare,
                         destructure.Pattern.Span,
-                        pool,
+                        operand,
                         delta: -1);
                     foreach (KeyValuePair<string, Binding> declaration in declarations)
                         scopes[^1].Bindings[declaration.Key] = declaration.Value;
@@ -673,31 +673,31 @@ internal static class BytecodeCompiler
                 case ContinueStmt continuing:
                     LoopTransfer(continuing.Span, false);
                     break;
-                case WhileStmt whiled:
+                case WhileStmt @while:
                 {
                     // Continue jumps back here so that the condition is evaluated again.
                     int checkpoint = Position;
                     int runningStack = stack;
-                    Expression(whiled.Condition);
+                    Expression(@while.Condition);
                     Emit(
                         BytecodeOp.RequireBoolean,
-                        whiled.Condition.Span);
+                        @while.Condition.Span);
                     int exit = Emit(
                         BytecodeOp.JumpFalse,
-                        whiled.Condition.Span,
+                        @while.Condition.Span,
                         delta: -1);
                     // Captured after JumpFalse has consumed the condition, so unwinding restores
                     // the height at the start of the body.
                     Loop loop = new(stack, expressions, runtimeScopes, checkpoint);
                     loops.Push(loop);
-                    Expression(whiled.Body);
+                    Expression(@while.Body);
                     Emit(
                         BytecodeOp.Pop,
-                        whiled.Body.Span,
+                        @while.Body.Span,
                         delta: -1);
                     // The body's value is popped on each pass before jumping back to the
                     // condition.
-                    Emit(BytecodeOp.Jump, whiled.Span, checkpoint);
+                    Emit(BytecodeOp.Jump, @while.Span, checkpoint);
                     loops.Pop();
                     // The false exit and every break both land after the backward jump.
                     Patch(exit, Position);
@@ -791,11 +791,10 @@ internal static class BytecodeCompiler
                     break;
                 }
                 case ExportStmt export:
-                    SourceSpan at = export.Span;
                     // Functions and constant bindings pass 1 to CheckExport; every other
                     // declaration passes 0.
-                    bool functionDeclaration = export.Declaration is FunctionStmt || export.Declaration is BindingStmt { IsConstant: true };
-                    Emit(BytecodeOp.CheckExport, at, functionDeclaration ? 1 : 0);
+                    bool exportable = export.Declaration is FunctionStmt || export.Declaration is BindingStmt { IsConstant: true };
+                    Emit(BytecodeOp.CheckExport, export.Span, exportable ? 1 : 0);
                     Statement(export.Declaration);
                     // Returns because the wrapped statement has already pushed its own None.
                     return;
@@ -1479,23 +1478,23 @@ internal static class BytecodeCompiler
             // A name repeated within one pattern, as across alternatives, reuses the same slot.
             BytecodePatternNode Capture(BindingPattern binding)
             {
-                if (!bindings.TryGetValue(binding.Name, out Binding? slot))
+                if (!bindings.TryGetValue(binding.Name, out Binding? declared))
                     bindings.Add(
                         binding.Name,
-                        slot = Allocate(
+                        declared = Allocate(
                             binding.Name,
                             constant,
                             binding.Span));
                 return new BytecodePatternNode(
                     BytecodePatternOp.Capture,
                     binding.Span,
-                    slot.Slot,
+                    declared.Slot,
                     binding.Name);
             }
 
             Compile(root, 0);
             // The plan carries the constant flag along with the nodes in index order.
-            return new BytecodePatternPlan(nodes.Select(node => node), constant);
+            return new BytecodePatternPlan(nodes, constant);
         }
     }
 }
