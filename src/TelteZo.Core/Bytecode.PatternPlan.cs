@@ -19,7 +19,7 @@ namespace TelteZo.Core;
 internal sealed record BytecodePatternField(string Name, SourceSpan Span, int Child);
 
 /// <summary>
-/// A stable operand-table plan for SP-17. Source AST/value objects stay data; all matching
+/// A stable operand-table plan. Source AST/value objects stay data; all matching
 /// dispatch is through these typed operations and their serialized child indices.
 /// </summary>
 internal sealed class BytecodePatternNode(

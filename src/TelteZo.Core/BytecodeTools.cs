@@ -95,7 +95,7 @@ public static class BytecodeTools
     }
     private static string Scalar(object? value) => value switch
     {
-        null => "none", bool value2 => value2 ? "true" : "false", double number => number.ToString("R", CultureInfo.InvariantCulture),
+        null => "none", bool flag => flag ? "true" : "false", double number => number.ToString("R", CultureInfo.InvariantCulture),
         string text => "\"" + (text.Length > 100 ? text[..100] + "..." : text).Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\r", "\\r", StringComparison.Ordinal).Replace("\n", "\\n", StringComparison.Ordinal).Replace("\t", "\\t", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal) + "\"", _ => "<metadata>"
     };
     /// <summary>
