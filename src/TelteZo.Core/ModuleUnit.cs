@@ -58,8 +58,8 @@ public sealed class FileModuleSource : IModuleSource
         {
             // The check runs before appending. 256 full chunks reach exactly 1,048,576 characters,
             // which is allowed, and one character more throws TL3004.
-            if (built.Length + length > 1048576)
-                throw new TeltezoException("TL3004", $"Module source limit exceeded ({1048576} characters).", new SourceSpan(id, 1, 1, 1));
+            if (built.Length + length > ModuleLoader.MaxSourceLength)
+                throw new TeltezoException("TL3004", $"Module source limit exceeded ({ModuleLoader.MaxSourceLength} characters).", new SourceSpan(id, 1, 1, 1));
             built.Append(buffer, 0, length);
         }
         return built.ToString();

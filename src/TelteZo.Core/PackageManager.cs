@@ -141,7 +141,7 @@ public static class PackageManager
                 // names such as "a." or ones containing '%'.
                 var relative = ValidatePath(Path.GetRelativePath(root, child).Replace('\\', '/'));
                 // The per-file read bound is the smaller of the two values, 4,194,307 bytes.
-                var bytes = ReadFileBounded(child, Math.Min(MaxExpandedBytes, 4 * 1024 * 1024 + 3));
+                var bytes = ReadFileBounded(child, Math.Min(MaxExpandedBytes, RuntimeServices.MaxReadBytes));
                 ValidateSource(bytes, relative);
                 expanded += bytes.Length;
                 // The count includes the manifest, and the check runs before Add, so a package
@@ -606,7 +606,7 @@ public static class PackageManager
         try { text = Utf8.GetString(bytes.AsSpan().StartsWith(new byte[] { 0xEF, 0xBB, 0xBF }) ? bytes.AsSpan(3) : bytes); }
         catch (DecoderFallbackException) { throw Error("Package source is not strict UTF-8: " + name); }
         // The limit is 1,048,576 decoded UTF-16 characters, measured after decoding.
-        if (text.Length > 1024 * 1024) throw Error("Package source exceeds the per-module character limit: " + name);
+        if (text.Length > ModuleLoader.MaxSourceLength) throw Error("Package source exceeds the per-module character limit: " + name);
     }
 
     private static byte[] Fetch(string registry, PackageDependency dependency, string file, int limit)

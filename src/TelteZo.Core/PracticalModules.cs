@@ -16,7 +16,7 @@ internal static class PracticalModules
     /// Upper bound, in UTF-16 code units, on text read from a file, written to a file, or returned
     /// as one input line.
     /// </summary>
-    private const int TextLimit = 1_048_576;
+    private const int TextLimit = RuntimeServices.MaxTextLength;
 
     /// <summary>
     /// Iterator, so the modules are built only as the caller enumerates them; each lambda captures
