@@ -131,7 +131,7 @@ public sealed class ModuleLoader
             // stops the load with TL3005.
             var exports=script.Statements.OfType<ExportStmt>().Select(export=>export.Declaration switch
             {
-                BindingStmt{IsConstant:true}result=>result.Name,FunctionStmt function=>function.Name,
+                BindingStmt{IsConstant:true}binding=>binding.Name,FunctionStmt function=>function.Name,
                 _=>throw new TeltezoException("TL3005","Only 'export keep' and 'export paw' are supported.",export.Span),
             }).ToArray();
             // The unit is stored and ordered only after all its imports have been visited, which
@@ -144,7 +144,7 @@ public sealed class ModuleLoader
         {
             // Preserve the deepest cycle/error trace from nested imports; add fresh context
             // only at the first module boundary that catches the exception.
-            if(error.ImportStack.Count==0)error.ImportStack.AddRange(((IEnumerable<string>)trace).Reverse());
+            if(error.ImportStack.Count==0)error.ImportStack.AddRange(trace.Reverse());
             // A bare rethrow keeps the original stack, and because only an empty ImportStack is
             // filled, the frames recorded at the deepest failing module survive the rethrows of
             // every outer module.
@@ -184,7 +184,7 @@ internal sealed class ModuleIdentityComparer(StringComparer sourceComparer):Stri
     public override int GetHashCode(string? obj)=>Native(obj)?Ordinal.GetHashCode(obj!):sourceComparer.GetHashCode(obj!);
     public override int Compare(string? x,string? y)
     {
-        var xn=Native(x);var yn=Native(y);if(xn!=yn)return xn?1:-1;return xn?Ordinal.Compare(x,y):sourceComparer.Compare(x,y);
+        var nativeX=Native(x);var nativeY=Native(y);if(nativeX!=nativeY)return nativeX?1:-1;return nativeX?Ordinal.Compare(x,y):sourceComparer.Compare(x,y);
     }
 }
 

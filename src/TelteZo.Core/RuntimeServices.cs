@@ -145,12 +145,12 @@ public sealed class LocalTextFileSystem : ITextFileSystem
             // Creating the temporary file in the target's own directory, with a random name and
             // CreateNew, means no existing file is replaced and the final move stays within one
             // directory.
-            var prefix = Path.Combine(directory, ".teltezo-" + Guid.NewGuid().ToString("N") + ".tmp");
-            using (var stream = new FileStream(prefix, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            var candidatePath = Path.Combine(directory, ".teltezo-" + Guid.NewGuid().ToString("N") + ".tmp");
+            using (var stream = new FileStream(candidatePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // The path is recorded only after the file has been created, so a failed create
                 // never deletes a file this method did not make.
-                temporaryPath = prefix;
+                temporaryPath = candidatePath;
                 using (var writer = new StreamWriter(stream, StrictUtf8, 4096, leaveOpen: true))
                 {
                     writer.Write(text);
