@@ -245,8 +245,7 @@ public static class LanguageService
         /// </summary>
         private void Add(Scope scope, string name, string kind, string detail, SourceSpan at, int visible, IReadOnlyList<string>? parameters = null, Dictionary<string, EditorSymbol>? members = null)
         {
-            var at0 = NameSpan(name, at);
-            var symbol = new EditorSymbol(name, kind, detail, at0, parameters);
+            var symbol = new EditorSymbol(name, kind, detail, NameSpan(name, at), parameters);
             scope.Bindings.Add(new Binding(symbol, visible, members)); symbols.Add(symbol);
         }
         private void Statements(IReadOnlyList<Stmt> statements, Scope scope)
@@ -447,9 +446,9 @@ public static class LanguageService
             var editorTokens = tokens.Where(t => t.Kind != TokenKind.End && t.Kind != TokenKind.Documentation).ToArray();
             // Takes the token covering the cursor, else the last token starting before it. A
             // cursor just after "foo" is not inside it but still picks it through the fallback.
-            int current0 = Array.FindIndex(editorTokens, t => t.Kind != TokenKind.Newline && Position(t.Span) <= cursor && cursor < Position(t.Span) + t.Span.Length);
-            if (current0 < 0) current0 = Array.FindLastIndex(editorTokens, t => Position(t.Span) < cursor);
-            Token? token = current0 >= 0 ? editorTokens[current0] : null;
+            int tokenIndex = Array.FindIndex(editorTokens, t => t.Kind != TokenKind.Newline && Position(t.Span) <= cursor && cursor < Position(t.Span) + t.Span.Length);
+            if (tokenIndex < 0) tokenIndex = Array.FindLastIndex(editorTokens, t => Position(t.Span) < cursor);
+            Token? token = tokenIndex >= 0 ? editorTokens[tokenIndex] : null;
             string word = token?.Kind == TokenKind.Identifier ? token.Text : "";
             // A declaration whose name span in this file covers the cursor takes precedence;
             // otherwise the visible binding spelled like the current identifier is used.
@@ -457,7 +456,7 @@ public static class LanguageService
             var completions = visible.Values.Select(b => b.Symbol).ToArray();
             // A dot is either the current token or the one just before it. Example: "m.fo" with
             // the cursor in fo gives memberStart 1, pointing at the dot.
-            int memberStart = token?.Text == "." ? current0 : current0 > 0 && token?.Kind != TokenKind.Newline && editorTokens[current0 - 1].Text == "." ? current0 - 1 : -1;
+            int memberStart = token?.Text == "." ? tokenIndex : tokenIndex > 0 && token?.Kind != TokenKind.Newline && editorTokens[tokenIndex - 1].Text == "." ? tokenIndex - 1 : -1;
             if (memberStart >= 0)
             {
                 completions = [];
