@@ -57,7 +57,6 @@ internal sealed class DebugAdapter
     /// Outgoing message counter, incremented only inside the write lock.
     /// </summary>
     private int sequence;
-    private int reference;
     private bool configured;
     private bool terminating;
 
@@ -252,20 +251,20 @@ internal sealed class DebugAdapter
             }
             if (command == "scopes")
             {
-                var frame = arguments.GetProperty("frameId").GetInt32();
+                var frameId = arguments.GetProperty("frameId").GetInt32();
                 // The client id is the sequence modulo int.MaxValue; the first scopes request
                 // yields id 1.
                 var reference = ++referenceSequence;
                 // An unknown frame id yields index 0 and is treated as the bottom frame, read with
                 // root set and shown as Globals.
-                var variables = debugger.Variables(frameReferences.GetValueOrDefault(frame), root: frameReferences.GetValueOrDefault(frame) == 0);
+                var variables = debugger.Variables(frameReferences.GetValueOrDefault(frameId), root: frameReferences.GetValueOrDefault(frameId) == 0);
                 references[(int)(reference % int.MaxValue)] = (reference, variables);
                 await Respond(seq, command, WireJson.Obj(
                     ("scopes", new[]
                     {
                         new Dictionary<string, object?>
                         {
-                            ["name"] = frameReferences.GetValueOrDefault(frame) == 0 ? "Globals" : "Locals",
+                            ["name"] = frameReferences.GetValueOrDefault(frameId) == 0 ? "Globals" : "Locals",
                             ["variablesReference"] = (int)(reference % int.MaxValue),
                             ["expensive"] = false
                         }
