@@ -18,7 +18,7 @@ internal static class EditorCommands
         while ((read = Console.In.Read(chunk, 0, chunk.Length)) != 0)
         {
             // The bound is checked before appending, so the buffer never grows past it.
-            if (text.Length + read > 8454144) throw new ArgumentException("Editor request exceeds the 8 MiB source limit.");
+            if (text.Length + read > 8 * 1024 * 1024 + 64 * 1024) throw new ArgumentException("Editor request exceeds the 8 MiB source limit.");
             text.Append(chunk, 0, read);
         }
         var request = JsonSerializer.Deserialize<Request>(text.ToString(), EditorJsonContext.Default.Request)
@@ -70,7 +70,7 @@ internal static class EditorCommands
         /// Only the entry lookup, which has no importer, maps a known package id to itself. Imports
         /// from inside the package and all reads go to the wrapped source.
         /// </summary>
-        public string? Resolve(string path, string? importer) => importer is null && source.PackageSources.ContainsKey(path) ? path : source.Resolve(path, importer);
+        public string Resolve(string path, string? importer) => importer is null && source.PackageSources.ContainsKey(path) ? path : source.Resolve(path, importer);
         public string Read(string id) => source.Read(id);
     }
     /// <summary>

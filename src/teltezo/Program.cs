@@ -160,9 +160,9 @@ Each entry has a fresh execution budget. Runtime effects before an error remain.
             if (pending.Length == 0 && string.IsNullOrWhiteSpace(line)) continue;
             // The +1 counts the newline about to be appended, and an entry over the limit is
             // discarded whole.
-            if (pending.Length + line.Length + 1 > 1_048_576)
+            if (pending.Length + line.Length + 1 > ModuleLoader.MaxSourceLength)
             {
-                Console.Error.WriteLine($"teltezo: TL3004: REPL entry exceeds {1_048_576} characters."); pending.Clear(); hadErrors = true; continue;
+                Console.Error.WriteLine($"teltezo: TL3004: REPL entry exceeds {ModuleLoader.MaxSourceLength} characters."); pending.Clear(); hadErrors = true; continue;
             }
             pending.Append(line).Append('\n');
             // A blank line submits even incomplete input, so the parser reports the error instead
