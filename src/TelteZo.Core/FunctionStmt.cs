@@ -15,12 +15,12 @@ public sealed record FunctionStmt(
     SourceSpan Span
 ) : Stmt(Span)
 {
-    /// <summary>Phase 7.1: optional declared type per parameter.
+    /// <summary>Optional declared type per parameter.
     /// Empty list when the source used the dynamic syntax (no annotations).</summary>
     public IReadOnlyList<TypeAnnotation> ParameterTypes { get; init; } = System.Array.Empty<TypeAnnotation>();
 
-    /// <summary>Phase 7.1: optional declared return type. Null when the
-    /// source omitted the "-> Type" clause.</summary>
+    /// <summary>Optional declared return type. Null when the
+    /// source omitted the ": Type" clause.</summary>
     public TypeAnnotation? ReturnType { get; init; }
 
     /// <summary>When true, the function was declared as async.</summary>
