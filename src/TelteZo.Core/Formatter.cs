@@ -94,10 +94,10 @@ public static class Formatter
                                  previousPiece?.Text is "let" or "keep";
             // This forces a space after a `let` or `keep` that opens a bracket, which NeedsSpace
             // alone would omit after a word, except when that word follows `.`.
-            var indexedAccess = bindingPattern && (index < 2 || pieces[index - 2].Text != ".");
+            var destructuring = bindingPattern && (index < 2 || pieces[index - 2].Text != ".");
             if (previousPiece is not null)
             {
-                if (indexedAccess || NeedsSpace(previousPiece, piece, wasUnary))
+                if (destructuring || NeedsSpace(previousPiece, piece, wasUnary))
                     Append(piece.Kind == PieceKind.Comment ? "  " : " ");
             }
             Append(piece.Text);
