@@ -7,7 +7,6 @@
  * checker: nothing, a module with earlier REPL bindings, or each module of a loaded program. After
  * the name walk succeeds, each one runs AnnotationChecker on the same script.
  */
-using System.Text.RegularExpressions;
 namespace TelteZo.Core;
 public static class Resolver
 {
@@ -16,8 +15,7 @@ public static class Resolver
     /// </summary>
     public static void Check(Script script)
     {
-        var checker = new Checker();
-        checker.Check(script);
+        new Checker().Check(script);
         AnnotationChecker.Check(script);
     }
     /// <summary>
@@ -29,8 +27,7 @@ public static class Resolver
     {
         try
         {
-            var checker = new Checker(entry, previous);
-            checker.Check(entry.Script);
+            new Checker(entry, previous).Check(entry.Script);
             AnnotationChecker.Check(entry.Script);
         }
         catch (TeltezoException ex)
@@ -56,8 +53,7 @@ public static class Resolver
         {
             try
             {
-                var checker = new Checker(module);
-                checker.Check(module.Script);
+                new Checker(module).Check(module.Script);
                 AnnotationChecker.Check(module.Script);
             }
             catch (TeltezoException ex)
@@ -150,8 +146,7 @@ public static class Resolver
         /// </summary>
         private void Declare(string name, bool constant, SourceSpan span, ModuleUnit? importedModule = null)
         {
-            var scope = scopes[^1];
-            if (!scope.TryAdd(name, new ReplBinding(constant, importedModule)))
+            if (!scopes[^1].TryAdd(name, new ReplBinding(constant, importedModule)))
             {
                 throw new TeltezoException("E_DUPLICATE", $"'{name}' is already declared in this scope.", span);
             }
@@ -221,8 +216,7 @@ public static class Resolver
                     CheckPattern(destructuring.Pattern, [], destructuringBindings, shapeOnly: true);
                     foreach (var capture in destructuringBindings)
                     {
-                        var currentScope = scopes[^1];
-                        if (currentScope.ContainsKey(capture.Name))
+                        if (scopes[^1].ContainsKey(capture.Name))
                         {
                             throw new TeltezoException("E_DUPLICATE", $"'{capture.Name}' is already declared in this scope.", capture.Span);
                         }
