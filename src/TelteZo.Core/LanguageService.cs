@@ -24,7 +24,7 @@ public static class LanguageService
     public static EditorAnalysis Analyze(string path, string text, int line, int column, IModuleSource? source = null, IReadOnlyDictionary<string, string>? documents = null, RuntimeHost? host = null)
     {
         ArgumentNullException.ThrowIfNull(text);
-        if (text.Length > 1_048_576) throw new ArgumentException("Editor source is too large.");
+        if (text.Length > ModuleLoader.MaxSourceLength) throw new ArgumentException("Editor source is too large.");
         if (line < 1 || column < 1) throw new ArgumentOutOfRangeException(nameof(line));
         long retained = text.Length;
         if (documents != null)
@@ -32,10 +32,10 @@ public static class LanguageService
             if (documents.Count > 256) throw new ArgumentException("Too many editor document overlays.");
             foreach (var overlay in documents)
             {
-                if (string.IsNullOrWhiteSpace(overlay.Key) || overlay.Value == null || overlay.Value.Length > 1_048_576) throw new ArgumentException("Editor overlays require a source path and bounded source text.");
+                if (string.IsNullOrWhiteSpace(overlay.Key) || overlay.Value == null || overlay.Value.Length > ModuleLoader.MaxSourceLength) throw new ArgumentException("Editor overlays require a source path and bounded source text.");
                 // retained starts at the edited text's length, so the total limit counts it too;
                 // the first overlay that pushes the sum past the limit raises the error.
-                if ((retained += overlay.Value.Length) > 8_388_608L) throw new ArgumentException("Editor document overlays exceed the total source-size limit.");
+                if ((retained += overlay.Value.Length) > ModuleLoader.MaxTotalSourceLength) throw new ArgumentException("Editor document overlays exceed the total source-size limit.");
             }
         }
         source ??= new FileModuleSource();
@@ -411,7 +411,7 @@ public static class LanguageService
                     string imported = source.Read(resolved);
                     // The same per-document cap as Analyze applies; larger imports offer no
                     // members.
-                    if (imported.Length > 1_048_576) return result;
+                    if (imported.Length > ModuleLoader.MaxSourceLength) return result;
                     foreach (var export in Parser.Parse(imported, resolved).Statements.OfType<ExportStmt>())
                         if (export.Declaration is FunctionStmt function) result[function.Name] = new EditorSymbol(function.Name, "function", FunctionDetail(function), NameSpan(function.Name, function.Span, imported), function.Parameters);
                         else if (export.Declaration is BindingStmt binding) result[binding.Name] = new EditorSymbol(binding.Name, "variable", "export keep " + binding.Name, NameSpan(binding.Name, binding.Span, imported));

@@ -101,11 +101,11 @@ public sealed class ReplSession
             file = $"<repl:{++this.submission}>";
         }
 
-        if (source.Length is > 1_048_576)
+        if (source.Length is > ModuleLoader.MaxSourceLength)
         {
             throw new TeltezoException(
                 "TL3004",
-                $"Submission source limit exceeded ({1_048_576} characters).",
+                $"Submission source limit exceeded ({ModuleLoader.MaxSourceLength} characters).",
                 new(file, 1, 1, 1));
         }
 
@@ -119,7 +119,7 @@ public sealed class ReplSession
         // Example: with 8,000,000 characters in the history, a 400,000-character submission gives
         // 8,400,000 and is rejected before any loading.
         long sourceLength = this.sourceTexts.Values.Sum(static text => (long)text.Length) + source.Length;
-        if (sourceLength > 8_388_608)
+        if (sourceLength > ModuleLoader.MaxTotalSourceLength)
         {
             throw new TeltezoException(
                 "TL3004",
@@ -175,7 +175,7 @@ public sealed class ReplSession
             // import on top of 8,100,000 gives 8,400,000 and throws.
             long loadedProjection = loader.SourceTexts.Sum(
                 pair => (long)pair.Value.Length - (this.sourceTexts.TryGetValue(pair.Key, out string? accepted) ? accepted.Length : 0));
-            if (sourceLength + loadedProjection > 8_388_608)
+            if (sourceLength + loadedProjection > ModuleLoader.MaxTotalSourceLength)
             {
                 throw new TeltezoException(
                     "TL3004",
@@ -275,7 +275,7 @@ public sealed class ReplSession
                 ? staged
                 : this.history.TryGetValue(id, out string? loaded) ? loaded.Length : 0;
             long projectedLength = this.projectedLength + source.Length - previousLength;
-            if (projectedLength > 8_388_608)
+            if (projectedLength > ModuleLoader.MaxTotalSourceLength)
             {
                 throw new TeltezoException(
                     "TL3004",
