@@ -7,10 +7,7 @@
  * before building it. Lists and dictionaries are never changed in place: every operation returns a
  * new value. The export classes' public fields must be set before Add or any built-in runs.
  */
-using System.Collections.Immutable;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Text.Json;
 
 namespace TelteZo.Core;
 

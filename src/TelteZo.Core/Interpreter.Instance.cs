@@ -8,11 +8,7 @@
  * start, accept and finish sequence, and synchronous callers wrap the async VM loop and require it
  * to finish without suspending.
  */
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Reflection.Emit;
-using System.Text.Json;
 
 namespace TelteZo.Core;
 

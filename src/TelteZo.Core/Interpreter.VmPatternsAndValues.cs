@@ -8,11 +8,6 @@
  * checks both call Tick on each step and stop at a nesting depth of 128 by throwing coded
  * failures.
  */
-using System.Reflection;
-using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace TelteZo.Core;
 
 public sealed partial class Interpreter
