@@ -66,7 +66,7 @@ public sealed partial class Interpreter {
         void Check(int count) {
             // The long cast keeps the sum from overflowing: an int length near int.MaxValue plus a
             // large count still compares correctly instead of wrapping negative.
-            if ((long)text.Length + count > 1024L * 1024) throw JsonTooLarge();
+            if ((long)text.Length + count > MaxValueLength) throw JsonTooLarge();
         }
 
         public override string ToString() => text.ToString();

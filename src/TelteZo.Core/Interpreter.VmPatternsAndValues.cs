@@ -41,8 +41,7 @@ public sealed partial class Interpreter
         CheckPatternDepth(depth, node.Span);
         if (node.Op == BytecodePatternOp.DepthLimit)
         {
-            const string code = "TL2092";
-            throw Fail(code, $"Pattern nesting limit exceeded ({128}).", node.Span);
+            throw Fail("TL2092", $"Pattern nesting limit exceeded ({MaxPatternDepth}).", node.Span);
         }
 
         Tick(node.Span);
@@ -401,7 +400,7 @@ public sealed partial class Interpreter
         if (depth > 128)
             throw Fail(
                 "TL2092",
-                $"Annotated value nesting limit exceeded ({128}).",
+                "Annotated value nesting limit exceeded (128).",
                 at);
         if (type.Name == "any" || (itemValue is null && (type.Nullable || type.Name == "none")))
             return;
