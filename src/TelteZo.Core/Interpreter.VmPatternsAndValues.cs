@@ -197,12 +197,12 @@ public sealed partial class Interpreter
                     // The remainder is a new list, so the capture does not share storage with the
                     // matched list.
                     var remainder = new List<object?>();
-                    for (var index2 = node.Children.Count;
-                         index2 < list.Count;
-                         index2++)
+                    for (var position = node.Children.Count;
+                         position < list.Count;
+                         position++)
                     {
                         Tick(rest.Span);
-                        remainder.Add(list[index2]);
+                        remainder.Add(list[position]);
                     }
                     captures.Add((rest.Slot, rest.Name!, remainder, rest.Span));
                 }
@@ -388,7 +388,7 @@ public sealed partial class Interpreter
     /// extending the path. For example, [1, "x"] against a list of number fails at path + "[1]".
     /// </summary>
     private void CheckAnnotatedValue(
-        object? itemValue,
+        object? value,
         TypeAnnotation type,
         string path,
         int depth,
@@ -402,29 +402,29 @@ public sealed partial class Interpreter
                 "TL2092",
                 "Annotated value nesting limit exceeded (128).",
                 at);
-        if (type.Name == "any" || (itemValue is null && (type.Nullable || type.Name == "none")))
+        if (type.Name == "any" || (value is null && (type.Nullable || type.Name == "none")))
             return;
         var valid = type.Name switch
         {
-            "number" => itemValue is double number && double.IsFinite(number),
-            "string" => itemValue is string,
-            "bool" => itemValue is bool,
-            "list" => itemValue is List<object?>,
-            "dict" => itemValue is DictionaryValue,
+            "number" => value is double number && double.IsFinite(number),
+            "string" => value is string,
+            "bool" => value is bool,
+            "list" => value is List<object?>,
+            "dict" => value is DictionaryValue,
             _ => false,
         };
         if (!valid)
             throw Fail(
                 "TL2140",
-                $"Type check failed at {path}: expected {type}, received {TypeName(itemValue)}.",
+                $"Type check failed at {path}: expected {type}, received {TypeName(value)}.",
                 at);
-        if (itemValue is List<object?> list)
+        if (value is List<object?> list)
         {
             CheckListLength(list.Count, at);
             for (var index = 0; index < list.Count; index++)
                 CheckAnnotatedValue(list[index], type.Element!, path + "[" + index + "]", depth + 1, at);
         }
-        else if (itemValue is DictionaryValue dictionary)
+        else if (value is DictionaryValue dictionary)
         {
             // A dictionary's entry count goes through the same length limit as a list's item
             // count.
