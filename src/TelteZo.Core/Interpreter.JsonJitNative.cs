@@ -66,7 +66,7 @@ public sealed partial class Interpreter
         ValidateJsonSource(text);
         // MaxDepth matches the 64-level limit enforced by ValidateJsonSource and by the stringify
         // path.
-        var options=new JsonDocumentOptions{MaxDepth=64,AllowTrailingCommas=false,CommentHandling=JsonCommentHandling.Disallow};
+        var options=new JsonDocumentOptions{MaxDepth=MaxJsonDepth,AllowTrailingCommas=false,CommentHandling=JsonCommentHandling.Disallow};
         using var document=JsonDocument.Parse(text,options);
         // nodes is passed by reference through the whole recursion, so the limit applies to the
         // total count of values in the document, not to each container.
@@ -141,7 +141,7 @@ public sealed partial class Interpreter
                 }
             }
             else if(character=='"') inString=true;
-            else if(character=='[' || character=='{') { if(++containers>64) throw JsonTooDeep(); }
+            else if(character=='[' || character=='{') { if(++containers>MaxJsonDepth) throw JsonTooDeep(); }
             else if(character==']' || character=='}') containers--;
         }
     }
@@ -254,7 +254,7 @@ public sealed partial class Interpreter
         // depth counts the containers already open above this one, starting at 0 for the root. So
         // 64 nested containers are allowed, and the 65th, which begins at depth 64, fails with
         // too_deep.
-        if(depth>=64) throw JsonTooDeep();
+        if(depth>=MaxJsonDepth) throw JsonTooDeep();
         // The depth check comes first, so a container that is both too deep and cyclic reports
         // too_deep.
         if(!active.Add(value)) throw new JsonDataException("unsupported_value","JSON cannot represent cyclic values.");
@@ -421,7 +421,7 @@ public sealed partial class Interpreter
     /// Charges a step and fails with TL2092 once evaluationDepth reaches 64; JitEnter runs this
     /// check before incrementing, so only depths 0 through 63 may enter.
     /// </summary>
-    private static void JitLeaf(Interpreter runtime,BytecodeFunction function,int ip) { runtime.Tick(function.ReadSpan(ip));if(runtime.evaluationDepth>=64) throw Fail("TL2092","Maximum evaluation nesting of 64 reached.",function.ReadSpan(ip)); }
+    private static void JitLeaf(Interpreter runtime,BytecodeFunction function,int ip) { runtime.Tick(function.ReadSpan(ip));if(runtime.evaluationDepth>=MaxEvaluationDepth) throw Fail("TL2092","Maximum evaluation nesting of 64 reached.",function.ReadSpan(ip)); }
     private static void JitEnter(Interpreter runtime,BytecodeFunction function,int ip) { JitLeaf(runtime,function,ip);runtime.evaluationDepth++; }
     private static void JitLeave(Interpreter runtime) { runtime.evaluationDepth--; }
     private static object? JitConstant(Interpreter runtime,BytecodeFunction function,int ip)
@@ -507,7 +507,7 @@ public sealed partial class Interpreter
     private void NativeNode(SourceSpan at,int depth,ref int nodes)
     {
         Tick(at);
-        if(depth>64) throw Fail("TL2082","Native data nesting exceeds 64 levels.",at);
+        if(depth>MaxNativeDepth) throw Fail("TL2082","Native data nesting exceeds 64 levels.",at);
         if(++nodes>MaxValueLength) throw Fail("TL2093","Native data exceeds the total value limit.",at);
     }
 

@@ -335,7 +335,7 @@ public sealed partial class Interpreter
     /// A null path means the caller wants no detail, so no mismatch object is built.
     /// </summary>
     private static PatternMismatch? Mismatch(string? path, string detail, SourceSpan span) => path is null ? null : new(path, detail, span);
-    private static void CheckPatternDepth(int depth, SourceSpan span) { if (depth > 128) throw Fail("TL2092", "Pattern nesting limit exceeded (128).", span); }
+    private static void CheckPatternDepth(int depth, SourceSpan span) { if (depth > MaxPatternDepth) throw Fail("TL2092", "Pattern nesting limit exceeded (128).", span); }
 
     /// <summary>
     /// Before the first submission there is no replScope, so an empty dictionary is returned.

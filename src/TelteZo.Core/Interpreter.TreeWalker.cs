@@ -128,7 +128,7 @@ public sealed partial class Interpreter
     private object Evaluate(Expr expression,Scope scope)
     {
         Tick(expression.Span);
-        if(evaluationDepth>=64)throw Fail("TL2092", $"Maximum evaluation nesting of {64} reached.",expression.Span);
+        if(evaluationDepth>=MaxEvaluationDepth)throw Fail("TL2092", $"Maximum evaluation nesting of {MaxEvaluationDepth} reached.",expression.Span);
         evaluationDepth++;
         try { return EvaluateCore(expression,scope); }finally{evaluationDepth--;}
     }
@@ -395,7 +395,7 @@ public sealed partial class Interpreter
         {
             if(frame.Value is List<object> list)
             {
-                if(frame.Depth>=128)throw Fail("TL2092", $"Maximum collection formatting depth of {128} reached.",synthetic);
+                if(frame.Depth>=MaxFormatDepth)throw Fail("TL2092", $"Maximum collection formatting depth of {MaxFormatDepth} reached.",synthetic);
                 CheckTextLength(output.Length+1,synthetic);
                 output.Append('[');
                 // Pushed before the items so it pops last. For [1, 2] the pushes are "]", 2, ", ",
@@ -409,7 +409,7 @@ public sealed partial class Interpreter
             }
             else if(frame.Value is DictionaryValue dictionary)
             {
-                if(frame.Depth>=128)throw Fail("TL2092", $"Maximum collection formatting depth of {128} reached.",synthetic);
+                if(frame.Depth>=MaxFormatDepth)throw Fail("TL2092", $"Maximum collection formatting depth of {MaxFormatDepth} reached.",synthetic);
                 // An empty dictionary renders as "dict {}" with no closing frame pushed. A
                 // non-empty one opens with "dict {".
                 var dictionaryStart=dictionary.Entries.Count==0?"dict {}":"dict {";
@@ -431,7 +431,7 @@ public sealed partial class Interpreter
             }
             else if(frame.Value is RecordValue record)
             {
-                if(frame.Depth>=128)throw Fail("TL2092", $"Maximum collection formatting depth of {128} reached.",synthetic);
+                if(frame.Depth>=MaxFormatDepth)throw Fail("TL2092", $"Maximum collection formatting depth of {MaxFormatDepth} reached.",synthetic);
                 // Non-empty records open with a plain "{", but an empty record renders as "record
                 // {}".
                 var start=record.Fields.Count==0?"record {}":"{";
