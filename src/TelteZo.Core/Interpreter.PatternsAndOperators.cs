@@ -198,11 +198,11 @@ public sealed partial class Interpreter
                 }
                 return true;
             }
-            case DictionaryPattern pattern2:
+            case DictionaryPattern dictionary:
             {
                     if (value is not DictionaryValue actual) { mismatch = Mismatch(path, "expected a dictionary, received " + TypeName(value) + ".", pattern.Span); return false; }
                     var fields = new HashSet<string>(StringComparer.Ordinal);
-                    foreach (var field in pattern2.Fields)
+                    foreach (var field in dictionary.Fields)
                     {
                         Tick(field.Span);
                         ValidateDictionaryPatternField(field, fields);
@@ -219,14 +219,14 @@ public sealed partial class Interpreter
                     // A rest capture without AllowRest is a malformed pattern, so it raises an
                     // error rather than a mismatch.
                     if (list.RestCapture is not null && !list.AllowRest) throw Fail("TL2060", "A list rest capture requires a rest marker.", pattern.Span);
-                    if (value is not List<object?> xs) { mismatch = Mismatch(path, "expected a list, received " + TypeName(value) + ".", pattern.Span); return false; }
+                    if (value is not List<object?> actual) { mismatch = Mismatch(path, "expected a list, received " + TypeName(value) + ".", pattern.Span); return false; }
                     // With a rest marker the list needs at least as many items as there are fixed
                     // patterns; without one it needs exactly that many. For example, [a, b, ...]
                     // against a one-item list fails with 'at least 2 item(s)'.
-                    if (list.AllowRest ? xs.Count < list.Items.Count : xs.Count != list.Items.Count) { mismatch = Mismatch(path, $"expected a list with {(list.AllowRest ? "at least " : "exactly ")}{list.Items.Count} item(s), received a list with {xs.Count} item(s).", pattern.Span); return false; }
+                    if (list.AllowRest ? actual.Count < list.Items.Count : actual.Count != list.Items.Count) { mismatch = Mismatch(path, $"expected a list with {(list.AllowRest ? "at least " : "exactly ")}{list.Items.Count} item(s), received a list with {actual.Count} item(s).", pattern.Span); return false; }
                     // Fixed items match positions 0 to Items.Count-1 in order and stop at the
                     // first failure.
-                    for (int index = 0; index < list.Items.Count; index++) if (!TryMatchPattern(list.Items[index], xs[index], captures, names, path is null ? null : path + "[" + index + "]", out mismatch, depth + 1)) return false;
+                    for (int index = 0; index < list.Items.Count; index++) if (!TryMatchPattern(list.Items[index], actual[index], captures, names, path is null ? null : path + "[" + index + "]", out mismatch, depth + 1)) return false;
                     if (list.RestCapture is not null)
                     {
                         CheckPatternDepth(depth + 1, list.RestCapture.Span);
@@ -234,9 +234,9 @@ public sealed partial class Interpreter
                         ValidateCapture(list.RestCapture, names);
                         // Example: [a, ...rest] against a five-item list gives rest a new list
                         // holding the last four items, at one step per copied item.
-                        CheckListLength(xs.Count - list.Items.Count, list.RestCapture.Span);
+                        CheckListLength(actual.Count - list.Items.Count, list.RestCapture.Span);
                         var remaining = new List<object?>();
-                        for (int index = list.Items.Count; index < xs.Count; index++) { Tick(list.RestCapture.Span); remaining.Add(xs[index]); }
+                        for (int index = list.Items.Count; index < actual.Count; index++) { Tick(list.RestCapture.Span); remaining.Add(actual[index]); }
                         captures.Add(new(list.RestCapture.Name, remaining, list.RestCapture.Span));
                     }
                     return true;

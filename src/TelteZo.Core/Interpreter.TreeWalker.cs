@@ -249,7 +249,7 @@ public sealed partial class Interpreter
         if(engine is ExecutionEngine.Vm or ExecutionEngine.Jit)return InvokeBytecode(callable,arguments,at);
         // The cast assumes the callable is a Builtin or UserFunction. CallExpr checks this before
         // it reaches here.
-        var name=callable is Builtin builtin1?builtin1.Name:((UserFunction)callable).Name;
+        var name=callable is Builtin calledBuiltin?calledBuiltin.Name:((UserFunction)callable).Name;
         if(callDepth>=MaxCallDepth)throw Fail("TL2091", $"Maximum function call depth of {MaxCallDepth} reached.",at);
         callDepth++;
         try
