@@ -190,7 +190,7 @@ public sealed partial class Interpreter
                 if(!double.IsFinite(number)) throw new JsonDataException("invalid_number","JSON numbers must be finite.");
                 // "R" with the invariant culture gives a round-trippable form with a '.' decimal
                 // separator whatever the host's locale.
-                output.Add(number.ToString("R",System.Globalization.CultureInfo.InvariantCulture)); break;
+                output.Add(number.ToString("R",CultureInfo.InvariantCulture)); break;
             case string text:
                 WriteJsonString(text,output);break;
             case List<object?> array:
@@ -295,7 +295,7 @@ public sealed partial class Interpreter
             case '\r': output.Add("\\r");break;
             case '\t': output.Add("\\t");break;
             default:
-                if(character<' ') output.Add("\\u"+((int)character).ToString("x4",System.Globalization.CultureInfo.InvariantCulture));
+                if(character<' ') output.Add("\\u"+((int)character).ToString("x4",CultureInfo.InvariantCulture));
                 else output.Add(character);
                 break;
         }
@@ -465,9 +465,8 @@ public sealed partial class Interpreter
         if(!host.TryGetModule(unit.Id,out var module)) throw Fail("TL2070",$"Native module '{unit.Id}' is not registered in this interpreter's host.",unit.Script.Span);
         if(!unit.Exports.SetEquals(module.Functions.Keys)) throw Fail("TL2070",$"Native module '{unit.Id}' has different exports than the module checked by the loader. Use the same RuntimeHost for loading and execution.",unit.Script.Span);
         var functions=new Dictionary<string,object?>(StringComparer.Ordinal);
-        foreach(var descriptor in module.Functions.Values)
+        foreach(var function in module.Functions.Values)
         {
-            var function=descriptor;
             functions.Add(function.Name,new Builtin(module.Name+"."+function.Name,function.MinimumArguments,function.MaximumArguments,
                 (arguments,at)=>function.IsAsync ? CreateNativeTask(function,arguments,at) : InvokeNative(function,arguments,at),VmCallbackKind.None){IsAsync=function.IsAsync});
         }

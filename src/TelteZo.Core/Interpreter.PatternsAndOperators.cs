@@ -71,7 +71,7 @@ public sealed partial class Interpreter
                 {
                     // With the ordinal comparer, field names that differ only by case stay
                     // distinct fields.
-                    var result = new Dictionary<string, object?>(System.StringComparer.Ordinal);
+                    var result = new Dictionary<string, object?>(StringComparer.Ordinal);
                     foreach (var field in fields)
                     {
                         CheckTextLength(field.Key.Length, at);

@@ -146,8 +146,7 @@ public sealed partial class Interpreter
             // An if without an else yields null when its condition is false.
             case IfExpr conditional:return Boolean(Evaluate(conditional.Condition,scope),conditional.Condition.Span)?Evaluate(conditional.Then,scope):conditional.Else==null?null:Evaluate(conditional.Else,scope);
             case UnaryExpr unary:
-                var operand=Evaluate(unary.Right,scope);
-                return UnaryValue(unary.Op,operand,unary.Span);
+                return UnaryValue(unary.Op,Evaluate(unary.Right,scope),unary.Span);
             case BinaryExpr binary:return Binary(binary,scope);
             case AwaitExpr awaitExpression:throw Fail("TL2130","await requires the vm or jit engine.",awaitExpression.Span);
             case FunctionExpr functionExpression:
