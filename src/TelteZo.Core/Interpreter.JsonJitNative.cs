@@ -72,7 +72,7 @@ public sealed partial class Interpreter
     private object? ReadJsonValue(JsonElement value,SourceSpan at,ref int nodes)
     {
         // Every element, scalars included, costs one step and one node.
-        JsonNode(at,ref nodes);
+        CountJsonNode(at,ref nodes);
         switch(value.ValueKind)
         {
             case JsonValueKind.Null: return null;
@@ -176,7 +176,7 @@ public sealed partial class Interpreter
     {
         // Charges every written value the same way parse does, so the node limit also caps how
         // many values one stringify call can emit.
-        JsonNode(at,ref nodes);
+        CountJsonNode(at,ref nodes);
         switch(value)
         {
             case null: output.Add("null"); break;
@@ -259,7 +259,7 @@ public sealed partial class Interpreter
     /// Per-value charge shared by parse and stringify: one interpreter step, then one node against
     /// MaxValueLength, the same constant that caps the parse input length.
     /// </summary>
-    private void JsonNode(SourceSpan at,ref int nodes)
+    private void CountJsonNode(SourceSpan at,ref int nodes)
     {
         Tick(at);
         if(++nodes>MaxValueLength) throw JsonTooLarge();
@@ -498,7 +498,7 @@ public sealed partial class Interpreter
     /// depth starts at 0 for each top-level argument, so levels 0 through 64 pass and level 65
     /// fails with TL2082.
     /// </summary>
-    private void NativeNode(SourceSpan at,int depth,ref int nodes)
+    private void CountNativeNode(SourceSpan at,int depth,ref int nodes)
     {
         Tick(at);
         if(depth>MaxNativeDepth) throw Fail("TL2082","Native data nesting exceeds 64 levels.",at);
@@ -507,7 +507,7 @@ public sealed partial class Interpreter
 
     private object? ExportNativeValue(object? value,SourceSpan at,int depth,ref int nodes)
     {
-        NativeNode(at,depth,ref nodes);
+        CountNativeNode(at,depth,ref nodes);
         switch(value)
         {
             case null or bool: return value;

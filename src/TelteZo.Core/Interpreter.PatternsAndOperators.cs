@@ -31,7 +31,7 @@ public sealed partial class Interpreter
     /// </summary>
     private object ImportNativeValue(object? value, SourceSpan at, int depth, ref int nodes, HashSet<object> active)
     {
-        NativeNode(at, depth, ref nodes);
+        CountNativeNode(at, depth, ref nodes);
         // Cases are tried in order, so a NativeDictionary is caught before the general dictionary
         // and list cases.
         switch (value)
