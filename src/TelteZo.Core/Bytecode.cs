@@ -5,8 +5,6 @@
  * and a span. BytecodeFields also records its first repeated field name when it is built.
  */
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace TelteZo.Core;
 

@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Numerics;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 

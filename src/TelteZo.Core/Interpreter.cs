@@ -8,16 +8,9 @@
  * diagnostics, and the import trace of the failing module is added before they leave. Delays and
  * async native functions become VmTask values that only the VM or JIT engines can run.
  */
-using System.Collections.Concurrent;
-using System.Collections.Immutable;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 
 namespace TelteZo.Core;
 

@@ -8,18 +8,7 @@
  * destructuring patterns before any value is bound. Failures gain call-stack lines and fail any
  * pending task, and the finally block always restores both depth counters.
  */
-using System.Collections;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Reflection.Emit;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
-using System.Text.RegularExpressions;
-using System.Threading.Channels;
 
 namespace TelteZo.Core;
 

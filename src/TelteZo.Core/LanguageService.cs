@@ -8,8 +8,6 @@
  * visible. Index.Result maps the cursor's line and column to an offset and answers every query
  * from those scopes and the lexer's tokens.
  */
-using System.Collections;
-
 namespace TelteZo.Core;
 
 /// <summary>Editor analysis facts captured through the exact import/export rules used by the module loader.</summary>

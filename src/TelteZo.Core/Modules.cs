@@ -8,7 +8,6 @@
  * helpers that build dictionary, record and result values.
  */
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 
 namespace TelteZo.Core;
 

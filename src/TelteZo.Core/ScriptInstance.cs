@@ -6,7 +6,6 @@
  * variants turn any TeltezoException, lifecycle errors included, into a result holding a
  * ScriptDiagnostic. Dispose works only when idle and frees the interpreter once.
  */
-using System.Runtime.ExceptionServices;
 namespace TelteZo.Core;
 public sealed class ScriptFunctionInfo
 {

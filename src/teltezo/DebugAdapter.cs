@@ -7,7 +7,6 @@
  * protocol ids to frame indexes and to stored variable lists. Program output, failures, exit and
  * termination are sent back as output, exited and terminated events.
  */
-using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using TelteZo.Core;
